@@ -267,8 +267,8 @@ public sealed class DesktopDuplicator : IDisposable
             if (rc.Failure)
             {
                 // A timeout means no new frame. It is not a failure and needs no release.
-                if (rc == ResultCode.WaitTimeout) return CaptureResult.NoChange;
-                if (rc == ResultCode.AccessLost)
+                if (rc == Vortice.DXGI.ResultCode.WaitTimeout) return CaptureResult.NoChange;
+                if (rc == Vortice.DXGI.ResultCode.AccessLost)
                 {
                     // This tick still reports AccessLost even if the rebuild succeeds. The next
                     // poll uses the new duplication.
@@ -340,7 +340,7 @@ public sealed class DesktopDuplicator : IDisposable
     unsafe private void CopyOutputIntoComposite(OutputCapture o)
     {
         if (_composite == null) return;
-        var mapped = o.Context.Map(o.Staging, 0, MapMode.Read, MapFlags.None);
+        var mapped = o.Context.Map(o.Staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             // RowPitch can be larger than Width*4 because of row padding, so each source row is

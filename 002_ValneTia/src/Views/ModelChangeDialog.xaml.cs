@@ -3,7 +3,6 @@ using System.Windows.Input;
 
 namespace ValneTia.Views
 {
-    public enum ModelChangeChoice { Cancel, NewTab, Reset }
 
     public partial class ModelChangeDialog : Window
     {

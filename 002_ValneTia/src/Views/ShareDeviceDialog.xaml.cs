@@ -70,7 +70,7 @@ public partial class ShareDeviceDialog : Window
         if (!perms.Any()) { StatusText.Text = "Pick at least one permission"; return; }
         // SelectedIndex is -1 when nothing is selected; clamping to 0 picks the first preset
         // instead of throwing.
-        var hours = ShareOptions.ExpiryPresets[Math.Max(0, ExpiryCombo.SelectedIndex)].Hours;
+        var hours = ShareOptions.ExpiryPresets[Math.Max(0, ExpiryCombo.SelectedIndex)].Seconds;
         // Disabling the button stops a double click from sending the same share twice; finally
         // re-enables it even on failure.
         ShareBtn.IsEnabled = false; StatusText.Text = "Sharing…";

@@ -213,7 +213,7 @@ public sealed class VoiceClient : IDisposable
             if (e.Exception is not null) LogService.Warn("[voice-ws] mic stopped: " + e.Exception.Message);
         };
         _waveIn.StartRecording();
-        LogService.Info($"[voice-ws] audio started (sr={SampleRate} ch={Channels}, mic={WaveIn.GetCapabilities(waveInDev).ProductName})");
+        LogService.Info($"[voice-ws] audio started (sr={SampleRate} ch={Channels}, mic={WaveInEvent.GetCapabilities(waveInDev).ProductName})");
     }
 
     /// <summary>
@@ -232,9 +232,9 @@ public sealed class VoiceClient : IDisposable
         string target = mmd.FriendlyName ?? "";
         try
         {
-            for (int i = 0; i < WaveIn.DeviceCount; i++)
+            for (int i = 0; i < WaveInEvent.DeviceCount; i++)
             {
-                var caps = WaveIn.GetCapabilities(i);
+                var caps = WaveInEvent.GetCapabilities(i);
                 string name = caps.ProductName ?? "";
                 // WASAPI name "Yeti Stereo Microphone" matches WaveIn name "Yeti Stereo Microphone"
                 // (often truncated to MMOSERVICENAMEMAX=31 chars — use StartsWith both ways).

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using WindowsInput.Native;
 
 namespace ValneTia.Services.RemoteDesktop.Targets;
 
