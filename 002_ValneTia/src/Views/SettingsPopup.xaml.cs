@@ -126,7 +126,7 @@ public partial class SettingsPopup : Window
                 LocalizationService.I["settings.service.uninstall_confirm_title"],
                 LocalizationService.I["settings.service.uninstall_confirm_body"],
                 LocalizationService.I["settings.service.uninstall_confirm_yes"],
-                LocalizationService.I["common.cancel"], destructive: true))
+                LocalizationService.I["common.cancel"], yesIsDanger: true))
             return;
 
         var exe = Path.Combine(AppContext.BaseDirectory, "ValneTia.exe");

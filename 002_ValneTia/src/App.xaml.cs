@@ -1,0 +1,85 @@
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using ValneTia.Domain.Net;
+using ValneTia.Services;
+using ValneTia.Services.RemoteDesktop;
+using ValneTia.ViewModels;
+using ValneTia.Views;
+
+namespace ValneTia;
+
+public partial class App : Application
+{
+    /// <summary>The program's services; set at startup by whichever program hosts this code.</summary>
+    public static IServiceProvider Services { get; set; } = null!;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        RdLog.InfoBackend = LogService.Info;
+        RdLog.WarnBackend = LogService.Warn;
+        RdLog.ErrorBackend = msg => LogService.Error(msg);
+        DispatcherUnhandledException += OnUnhandledException;
+
+        try
+        {
+            Services = BuildServices();
+            AiHttpClientFactory.Configure(Services.GetRequiredService<ConfigService>());
+            LogService.Info($"[startup] ValneTia {UpdateService.CurrentVersion} ({UpdateService.Channel})");
+
+            if (!DisclaimerWindow.HasAccepted())
+            {
+                var disclaimer = new DisclaimerWindow();
+                disclaimer.ShowDialog();
+                if (!disclaimer.Accepted) { Shutdown(); return; }
+            }
+            if (!IsGitBashInstalled())
+            {
+                LogService.Warn("[startup] Git Bash not found");
+                new GitBashMissingWindow().ShowDialog();
+                Shutdown();
+                return;
+            }
+
+            var main = new MainWindow(Services.GetRequiredService<MainViewModel>(),
+                                      Services.GetRequiredService<ConfigService>());
+            MainWindow = main;
+            main.Show();
+        }
+        catch (Exception ex)
+        {
+            LogService.Error("[startup] failed", ex);
+            new ErrorPopup("ValneTia could not start", ex.Message).ShowDialog();
+            Shutdown();
+        }
+    }
+
+    private static IServiceProvider BuildServices()
+    {
+        var services = new ServiceCollection();
+        services.AddHttpClient();
+        services.AddSingleton<ConfigService>();
+        services.AddSingleton<IApiConfig>(sp => sp.GetRequiredService<ConfigService>());
+        services.AddSingleton<ClipboardService>();
+        services.AddSingleton<BrowserBridgeClient>();
+        services.AddSingleton<AgentOrchestrator>();
+        services.AddSingleton<ClaudeCodeService>();
+        services.AddSingleton<MainViewModel>();
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>Claude Code on Windows runs its shell commands through Git Bash.</summary>
+    private static bool IsGitBashInstalled() => new[]
+    {
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs"),
+    }.Any(dir => dir.Length > 0 && File.Exists(Path.Combine(dir, "Git", "bin", "bash.exe")));
+
+    private void OnUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+    {
+        LogService.Error("[ui] unhandled exception", e.Exception);
+        e.Handled = true;
+    }
+}

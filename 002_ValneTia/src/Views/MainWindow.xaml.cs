@@ -1,0 +1,230 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Microsoft.Win32;
+using ValneTia.Helpers;
+using ValneTia.Services;
+using ValneTia.ViewModels;
+using WinForms = System.Windows.Forms;
+
+namespace ValneTia.Views;
+
+public partial class MainWindow : Window
+{
+    private readonly MainViewModel _vm;
+    private readonly ConfigService _config;
+    private readonly WinForms.NotifyIcon _tray;
+    private ChatTabViewModel? _shownTab;
+    private bool _exiting;
+    private bool _syncingModel;
+
+    public MainWindow(MainViewModel vm, ConfigService config)
+    {
+        _vm = vm;
+        _config = config;
+        InitializeComponent();
+        DataContext = vm;
+        _tray = CreateTray();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.SelectedTab)) ShowTab(vm.SelectedTab);
+        };
+        Loaded += async (_, _) =>
+        {
+            await vm.StartAsync();
+            ShowTab(vm.SelectedTab);
+        };
+    }
+
+    // ── Tray ──────────────────────────────────────────────────────────────
+
+    private WinForms.NotifyIcon CreateTray()
+    {
+        var menu = new WinForms.ContextMenuStrip { Renderer = new DarkMenuRenderer() };
+        menu.Items.Add("Show / hide", null, (_, _) => ToggleVisible());
+        menu.Items.Add("Logs", null, (_, _) => LogViewerWindow.ShowOrFocus());
+        menu.Items.Add(new WinForms.ToolStripSeparator());
+        menu.Items.Add("Exit", null, (_, _) => ExitApp());
+        var tray = new WinForms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = "ValneTia",
+            ContextMenuStrip = menu,
+            Visible = true,
+        };
+        tray.DoubleClick += (_, _) => ToggleVisible();
+        return tray;
+    }
+
+    private void ToggleVisible()
+    {
+        if (IsVisible) { Hide(); return; }
+        Show();
+        WindowState = WindowState.Normal;
+        Activate();
+    }
+
+    private void ExitApp()
+    {
+        _exiting = true;
+        _vm.SaveTabs();
+        foreach (var tab in _vm.Tabs) tab.Dispose();
+        _tray.Visible = false;
+        _tray.Dispose();
+        Application.Current.Shutdown();
+    }
+
+    /// <summary>Closing the window keeps the program in the tray; Exit in the tray ends it.</summary>
+    private void Window_Closing(object? sender, CancelEventArgs e)
+    {
+        if (_exiting) return;
+        e.Cancel = true;
+        _vm.SaveTabs();
+        Hide();
+    }
+
+    // ── The selected tab ──────────────────────────────────────────────────
+
+    private void ShowTab(ChatTabViewModel? tab)
+    {
+        if (_shownTab == tab) { RefreshModels(); return; }
+        if (_shownTab != null)
+        {
+            _shownTab.StreamingDelta -= OnStreamingDelta;
+            _shownTab.StreamingFinished -= OnStreamingFinished;
+            _shownTab.ChatCleared -= OnStreamingFinished;
+            _shownTab.ScrollToBottomRequested -= OnScrollToBottom;
+            _shownTab.VoiceOverlayChanged -= OnVoiceOverlayChanged;
+        }
+        _shownTab = tab;
+        StreamingText.Text = tab?.StreamingPartial ?? "";
+        VoiceOverlay.Visibility = tab?.IsVoiceActive == true ? Visibility.Visible : Visibility.Collapsed;
+        if (tab != null)
+        {
+            tab.StreamingDelta += OnStreamingDelta;
+            tab.StreamingFinished += OnStreamingFinished;
+            tab.ChatCleared += OnStreamingFinished;
+            tab.ScrollToBottomRequested += OnScrollToBottom;
+            tab.VoiceOverlayChanged += OnVoiceOverlayChanged;
+        }
+        RefreshModels();
+        OnScrollToBottom();
+    }
+
+    private void OnStreamingDelta(string delta) => StreamingText.Text += delta;
+    private void OnStreamingFinished() => StreamingText.Text = "";
+    private void OnScrollToBottom() => Dispatcher.BeginInvoke(ChatScroll.ScrollToEnd);
+
+    private void OnVoiceOverlayChanged(bool active, string mode, string? statusText, string? partial)
+    {
+        VoiceOverlay.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
+        VoiceModeText.Text = statusText ?? mode;
+        VoicePartialText.Text = partial ?? "";
+    }
+
+    private void NewTab_Click(object sender, RoutedEventArgs e) => _vm.NewTab();
+
+    private void CloseTab_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is ChatTabViewModel tab) _vm.CloseTab(tab);
+    }
+
+    // ── Model ─────────────────────────────────────────────────────────────
+
+    /// <summary>Fills the model list from the server configuration and selects the tab's model.</summary>
+    private void RefreshModels()
+    {
+        _syncingModel = true;
+        var options = _config.ServerConfig?.ModelOptions ?? new List<ModelOption>();
+        ModelCombo.ItemsSource = options;
+        ModelCombo.SelectedItem = options.FirstOrDefault(m => m.Name == _shownTab?.SelectedModel);
+        _syncingModel = false;
+    }
+
+    private void ModelCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_syncingModel || _shownTab is not { } tab || ModelCombo.SelectedItem is not ModelOption option) return;
+        var newModel = option.Name;
+        if (newModel == tab.SelectedModel) return;
+        if (tab.MessageHistory.Count == 0)
+            tab.SelectedModel = newModel;
+        else
+        {
+            var dlg = new ModelChangeDialog(tab.SelectedModel, newModel) { Owner = this };
+            dlg.ShowDialog();
+            switch (dlg.Choice)
+            {
+                case ModelChangeChoice.Reset: tab.ResetSession(newModel); break;
+                case ModelChangeChoice.NewTab: _vm.NewTab(newModel); break;
+                default: RefreshModels(); return;
+            }
+        }
+        _config.Model = newModel;
+    }
+
+    // ── Composer ──────────────────────────────────────────────────────────
+
+    private void Composer_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || _shownTab == null) return;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
+        {
+            Composer.SelectedText = Environment.NewLine;
+            Composer.CaretIndex = Composer.SelectionStart + Composer.SelectionLength;
+            Composer.SelectionLength = 0;
+        }
+        else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && Clipboard.ContainsImage())
+            _shownTab.AddImageFromClipboard();
+        else
+            _shownTab.SubmitFromComposer();
+        e.Handled = true;
+    }
+
+    private void Attach_Click(object sender, RoutedEventArgs e)
+    {
+        if (_shownTab == null) return;
+        if (Clipboard.ContainsImage() && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
+        {
+            _shownTab.AddImageFromClipboard();
+            return;
+        }
+        var dlg = new OpenFileDialog { Multiselect = true, Title = "Attach files" };
+        if (dlg.ShowDialog(this) != true) return;
+        var result = _shownTab.AddAttachmentsBatch(dlg.FileNames);
+        if (result.ExceededLimit)
+            MessageBox.Show(this, $"At most {result.Cap} attachments: {result.Current} attached, {result.Skipped} more chosen.",
+                "ValneTia", MessageBoxButton.OK, MessageBoxImage.Warning);
+    }
+
+    private void Export_Click(object sender, RoutedEventArgs e)
+    {
+        if (_shownTab == null) return;
+        var dlg = new SaveFileDialog
+        {
+            FileName = "chat",
+            Filter = "Markdown (*.md)|*.md|Text (*.txt)|*.txt|CSV (*.csv)|*.csv",
+        };
+        if (dlg.ShowDialog(this) != true) return;
+        File.WriteAllText(dlg.FileName, dlg.FilterIndex switch
+        {
+            2 => _shownTab.ExportAsText(),
+            3 => _shownTab.ExportAsCsv(),
+            _ => _shownTab.ExportAsMarkdown(),
+        });
+    }
+
+    // ── Header ────────────────────────────────────────────────────────────
+
+    private void Logs_Click(object sender, RoutedEventArgs e) => LogViewerWindow.ShowOrFocus();
+
+    private void About_Click(object sender, RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();
+
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
+        var models = _config.ServerConfig?.ModelOptions ?? new List<ModelOption>();
+        new SettingsPopup(_vm.AccountStatus, $"CLI command: {_config.ClaudeCodeCommand}", models,
+            _shownTab?.SelectedModel ?? _config.Model, _config.IsLoggedIn, _vm) { Owner = this }.ShowDialog();
+        RefreshModels();
+    }
+}
