@@ -6,6 +6,7 @@ using Xunit;
 
 namespace ValneTia.Tests;
 
+[Collection("mesh-prefs")]
 public class CoreTests
 {
     [Fact]
