@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using ValneTia.Domain.Net;
 using ValneTia.Services;
+using ValneTia.Services.Mesh;
 using ValneTia.Services.RemoteDesktop;
 using ValneTia.ViewModels;
 using ValneTia.Views;
@@ -14,9 +15,13 @@ public partial class App : Application
     /// <summary>The program's services; set at startup by whichever program hosts this code.</summary>
     public static IServiceProvider Services { get; set; } = null!;
 
-    protected override void OnStartup(StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Run elevated by SettingsPopup; they do their work and exit with its code.
+        if (e.Args.Contains("--install-service")) { Shutdown(ServiceInstaller.Install(e.Args.Contains("--start"))); return; }
+        if (e.Args.Contains("--uninstall-service")) { Shutdown(ServiceInstaller.Uninstall()); return; }
+
         RdLog.InfoBackend = LogService.Info;
         RdLog.WarnBackend = LogService.Warn;
         RdLog.ErrorBackend = msg => LogService.Error(msg);
@@ -25,7 +30,9 @@ public partial class App : Application
         try
         {
             Services = BuildServices();
-            AiHttpClientFactory.Configure(Services.GetRequiredService<ConfigService>());
+            var config = Services.GetRequiredService<ConfigService>();
+            AiHttpClientFactory.Configure(config);
+            MeshController.Instance = new MeshController(config, new MeshTunnel());
             LogService.Info($"[startup] ValneTia {UpdateService.CurrentVersion} ({UpdateService.Channel})");
 
             if (!DisclaimerWindow.HasAccepted())
@@ -41,6 +48,8 @@ public partial class App : Application
                 Shutdown();
                 return;
             }
+            await ServiceInstallPrompt.ShowIfNeededAsync();
+            _ = MeshController.Instance.KickReconnectIfStuck();
 
             var main = new MainWindow(Services.GetRequiredService<MainViewModel>(),
                                       Services.GetRequiredService<ConfigService>());

@@ -82,6 +82,8 @@ public partial class MainViewModel : ObservableObject
             LogService.Warn("[login] access key refused by the server");
             _config.AccessKey = "";
         }
+        else
+            _ = ServiceIpcClient.PushCredentialsAsync(_config.DeviceId, _config.AccessKey, _config.ServerUrl, _config.Model);
         foreach (var tab in Tabs)
         {
             tab.NotifyCanSendChanged();

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using ValneTia.Helpers;
 using ValneTia.Services;
+using ValneTia.Services.Mesh;
 using ValneTia.ViewModels;
 using WinForms = System.Windows.Forms;
 
@@ -215,6 +216,9 @@ public partial class MainWindow : Window
     }
 
     // ── Header ────────────────────────────────────────────────────────────
+
+    private void Mesh_Click(object sender, RoutedEventArgs e) =>
+        new MeshVpnWindow(MeshController.Instance) { Owner = this }.Show();
 
     private void Logs_Click(object sender, RoutedEventArgs e) => LogViewerWindow.ShowOrFocus();
 
