@@ -74,6 +74,7 @@ public partial class App : Application
         services.AddSingleton<BrowserBridgeClient>();
         services.AddSingleton<AgentOrchestrator>();
         services.AddSingleton<ClaudeCodeService>();
+        services.AddSingleton<SessionSyncService>();
         services.AddSingleton<MainViewModel>();
         return services.BuildServiceProvider();
     }

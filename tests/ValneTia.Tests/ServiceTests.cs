@@ -6,6 +6,7 @@ namespace ValneTia.Tests;
 
 // ServiceConfig's file lies under CommonApplicationData (/usr/share/ValneTia/service here), which
 // these tests write as root. The tests of this class run one after another.
+[Collection("config")] // the login tests hand credentials to the service through the same client
 public class ServiceTests
 {
     public ServiceTests() => Directory.CreateDirectory(ServiceConfig.Dir);

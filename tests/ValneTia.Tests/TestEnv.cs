@@ -14,6 +14,7 @@ internal static class TestEnv
         // GetFolderPath answers "" for a folder that does not exist, so both are made first.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
+        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", Path.Combine(Root, "claude"));
     }
 
     /// <summary>An HttpListener on a free loopback port; the handler answers each request.</summary>

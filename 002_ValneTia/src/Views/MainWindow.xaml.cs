@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using ValneTia.Helpers;
 using ValneTia.Services;
@@ -216,6 +217,30 @@ public partial class MainWindow : Window
     }
 
     // ── Header ────────────────────────────────────────────────────────────
+
+    /// <summary>Lists local and server sessions; a chosen one is resumed in a new tab.</summary>
+    private async void Sessions_Click(object sender, RoutedEventArgs e)
+    {
+        var sync = App.Services.GetRequiredService<SessionSyncService>();
+        var sessions = await sync.ListAsync();
+        var popup = new SessionBrowserPopup(sessions) { Owner = this };
+        popup.ShowDialog();
+        foreach (var s in sessions)
+        {
+            try
+            {
+                if (popup.DeletedSessionIds.Contains(s.SessionId)) await sync.DeleteAsync(s);
+                else if (popup.RenamedSessions.TryGetValue(s.SessionId, out var title)) await sync.RenameAsync(s, title);
+            }
+            catch (Exception ex) { LogService.Warn($"[sessions] {s.SessionId}: {ex.Message}"); }
+        }
+        if (sessions.FirstOrDefault(s => s.SessionId == popup.SelectedSessionId) is { } chosen)
+        {
+            var tab = _vm.NewTab(string.IsNullOrEmpty(chosen.Model) ? null : chosen.Model);
+            tab.CliSessionId = chosen.SessionId;
+            if (!string.IsNullOrWhiteSpace(chosen.Title)) tab.Title = chosen.Title;
+        }
+    }
 
     private void Mesh_Click(object sender, RoutedEventArgs e) =>
         new MeshVpnWindow(MeshController.Instance) { Owner = this }.Show();
