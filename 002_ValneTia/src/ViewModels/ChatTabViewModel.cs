@@ -91,6 +91,7 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
     /// the mic button is greyed out and the tooltip explains why.
     /// </summary>
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(StartVoiceCommand))]
     private bool _micEnabled;
 
     // Subscribed once when the first chat tab touches RefreshMicEnabled — so a microphone
@@ -1381,6 +1382,7 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
                 IsVoiceActive = false;
                 try { _voiceClient?.Dispose(); } catch { }
                 _voiceClient = null;
+                UpdateOverlay(active: false);
                 AddSystemMessage($"🎤 Voice disconnected: {reason}");
             }
         });

@@ -25,6 +25,7 @@ public partial class MainViewModel : ObservableObject
     {
         var tab = new ChatTabViewModel(_claudeCode, _config);
         if (model != null) tab.SelectedModel = model;
+        tab.RefreshMicEnabled();
         Tabs.Add(tab);
         SelectedTab = tab;
         return tab;

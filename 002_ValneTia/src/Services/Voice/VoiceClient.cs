@@ -219,7 +219,7 @@ public sealed class VoiceClient : IDisposable
     /// <summary>
     /// Map an MMDevice friendly-name (WASAPI) to a WaveIn device index. Looks up
     /// AudioDevices.Instance to find the friendly name of the requested device id,
-    /// then iterates WaveIn.DeviceCount matching by name. Returns -1 (= system
+    /// then iterates WaveInEvent.DeviceCount matching by name. Returns -1 (= system
     /// default) when no match is found.
     /// </summary>
     private static int ResolveWaveInDeviceNumber(string? mmDeviceId)
