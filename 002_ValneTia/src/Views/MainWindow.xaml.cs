@@ -169,32 +169,43 @@ public partial class MainWindow : Window
 
     private void Composer_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Enter || _shownTab == null) return;
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
+        if (_shownTab == null) return;
+        if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && Clipboard.ContainsImage())
+            e.Handled = _shownTab.AddImageFromClipboard();
+        else if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
         {
             Composer.SelectedText = Environment.NewLine;
             Composer.CaretIndex = Composer.SelectionStart + Composer.SelectionLength;
             Composer.SelectionLength = 0;
+            e.Handled = true;
         }
-        else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && Clipboard.ContainsImage())
-            _shownTab.AddImageFromClipboard();
-        else
+        else if (e.Key == Key.Enter)
+        {
             _shownTab.SubmitFromComposer();
-        e.Handled = true;
+            e.Handled = true;
+        }
     }
 
     private void Attach_Click(object sender, RoutedEventArgs e)
     {
-        if (_shownTab == null) return;
-        if (Clipboard.ContainsImage() && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
-        {
-            _shownTab.AddImageFromClipboard();
-            return;
-        }
         var dlg = new OpenFileDialog { Multiselect = true, Title = "Attach files" };
-        if (dlg.ShowDialog(this) != true) return;
-        var result = _shownTab.AddAttachmentsBatch(dlg.FileNames);
-        if (result.ExceededLimit)
+        if (dlg.ShowDialog(this) == true) AddAttachments(dlg.FileNames);
+    }
+
+    private void AttachFolder_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new OpenFolderDialog { Multiselect = true, Title = "Attach folders" };
+        if (dlg.ShowDialog(this) == true) AddAttachments(dlg.FolderNames);
+    }
+
+    private void Chat_Drop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] paths) AddAttachments(paths);
+    }
+
+    private void AddAttachments(IReadOnlyList<string> paths)
+    {
+        if (_shownTab?.AddAttachmentsBatch(paths) is { ExceededLimit: true } result)
             MessageBox.Show(this, $"At most {result.Cap} attachments: {result.Current} attached, {result.Skipped} more chosen.",
                 "ValneTia", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
