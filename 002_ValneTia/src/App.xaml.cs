@@ -41,6 +41,19 @@ public partial class App : Application
                 disclaimer.ShowDialog();
                 if (!disclaimer.Accepted) { Shutdown(); return; }
             }
+            if (e.Args.Contains("--automation"))
+            {
+                // No main window; rd-show/rd-hide open and close windows on this dispatcher, and
+                // the program (explicit shutdown) runs until stdin closes.
+                _ = MeshController.Instance.KickReconnectIfStuck();
+                var vm = Services.GetRequiredService<MainViewModel>();
+                _ = Task.Run(async () =>
+                {
+                    try { await CliAutomationController.RunStdioAsync(vm); }
+                    finally { await Dispatcher.InvokeAsync(() => Shutdown()); }
+                });
+                return;
+            }
             if (!IsGitBashInstalled())
             {
                 LogService.Warn("[startup] Git Bash not found");

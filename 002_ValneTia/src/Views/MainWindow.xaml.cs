@@ -7,6 +7,7 @@ using ValneTia.Helpers;
 using ValneTia.Services;
 using ValneTia.Services.Mesh;
 using ValneTia.ViewModels;
+using ValneTia.Views.RemoteDesktop;
 using WinForms = System.Windows.Forms;
 
 namespace ValneTia.Views;
@@ -219,6 +220,12 @@ public partial class MainWindow : Window
 
     private void Mesh_Click(object sender, RoutedEventArgs e) =>
         new MeshVpnWindow(MeshController.Instance) { Owner = this }.Show();
+
+    private void RemoteDesktop_Click(object sender, RoutedEventArgs e) =>
+        new RemoteDesktopWindow(_config) { Owner = this }.Show();
+
+    private void RemoteTest_Click(object sender, RoutedEventArgs e) =>
+        new RemoteTestWindow(_config) { Owner = this }.Show();
 
     private void Logs_Click(object sender, RoutedEventArgs e) => LogViewerWindow.ShowOrFocus();
 

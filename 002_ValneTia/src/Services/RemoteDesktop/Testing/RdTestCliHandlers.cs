@@ -166,7 +166,7 @@ public static class RdTestCliHandlers
             _session = await RdTestSession.StartAsync(
                 deviceId, kind.Value,
                 config.StreamServerUrl, config.AccessKey,
-                directBaseUrl: effectiveDirectBase);
+                directBaseUrl: effectiveDirectBase, externalCt: CancellationToken.None);
         }
         finally { _lock.Release(); }
 
@@ -576,7 +576,7 @@ public static class RdTestCliHandlers
             _session?.Dispose();
             _session = await RdTestSession.StartAsync(deviceId, kind.Value,
                 cfg.StreamServerUrl, cfg.AccessKey,
-                directBaseUrl: directBaseUrl);
+                directBaseUrl: directBaseUrl, externalCt: CancellationToken.None);
         }
         finally { _lock.Release(); }
 
@@ -627,7 +627,7 @@ public static class RdTestCliHandlers
         }
     }
 
-    private static Dictionary<string, object?> Grade(string deviceId, string platform, string protocol,
+    internal static Dictionary<string, object?> Grade(string deviceId, string platform, string protocol,
                                                      int durationS, Dictionary<string, object?>? snap)
     {
         var firstFrameMs = AsDouble(snap, "first_frame_ms");

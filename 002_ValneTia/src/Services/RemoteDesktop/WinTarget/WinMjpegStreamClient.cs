@@ -37,6 +37,9 @@ public class WinMjpegStreamClient : IVideoStreamClient
     /// <summary>Passed on as the `tunnel` query parameter when set.</summary>
     public string? ForceTunnel { get; set; }
 
+    /// <summary>The route segment of the stream URL; the Android client names its own.</summary>
+    protected virtual string StreamRoute => "stream";
+
     private readonly StreamSessionLog? _session;
     /// <summary>Stall watchdog: the stream ends when no complete frame
     /// arrives within this many seconds.</summary>
@@ -60,7 +63,7 @@ public class WinMjpegStreamClient : IVideoStreamClient
 
         var tunnelParam = string.IsNullOrEmpty(ForceTunnel) ? "" : $"&tunnel={ForceTunnel}";
         // Invariant culture writes the scale as "0.5" and never "0,5".
-        var streamUrl = $"{_serverUrl}/remote/{deviceId}/stream?quality={quality}&fps={fps}&scale={scale.ToString(CultureInfo.InvariantCulture)}{tunnelParam}";
+        var streamUrl = $"{_serverUrl}/remote/{deviceId}/{StreamRoute}?quality={quality}&fps={fps}&scale={scale.ToString(CultureInfo.InvariantCulture)}{tunnelParam}";
         // Set from the request first; a positive X-Video-Scale header overrides it below.
         VideoScale = (float)scale;
 
