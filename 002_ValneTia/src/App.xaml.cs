@@ -75,6 +75,10 @@ public partial class App : Application
         services.AddSingleton<AgentOrchestrator>();
         services.AddSingleton<ClaudeCodeService>();
         services.AddSingleton<MainViewModel>();
+        services.AddSingleton<UpdateService>();
+        services.AddSingleton<FigmaInstaller>();
+        services.AddSingleton<BrowserInstaller>();
+        services.AddSingleton<BraveBrowserInstaller>();
         return services.BuildServiceProvider();
     }
 

@@ -19,6 +19,10 @@ public sealed class ModelOption
 public sealed class ServerConfig
 {
     public List<ModelOption> ModelOptions { get; set; } = new();
+    public string UserName { get; set; } = "";
+    public string UserEmail { get; set; } = "";
+    /// <summary>The account balance in US dollars.</summary>
+    public double Credits { get; set; }
 }
 
 /// <summary>
@@ -86,6 +90,13 @@ public sealed class ConfigService : IApiConfig
         ServerConfig = JsonSerializer.Deserialize<ServerConfig>(await resp.Content.ReadAsStringAsync(ct), JsonOpts)
                        ?? new ServerConfig();
         return true;
+    }
+
+    /// <summary>Logs out: forgets the access key and the server configuration loaded with it.</summary>
+    public void Logout()
+    {
+        AccessKey = "";
+        ServerConfig = null;
     }
 
     private void Set(Action change)

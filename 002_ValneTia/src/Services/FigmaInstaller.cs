@@ -66,16 +66,29 @@ public sealed class FigmaInstaller
     public sealed record RemoteRelease(string Version, string Sha256, long Bytes, string? UploadedAt, string? GitSha);
 
     /// <summary>
-    /// Probes the server for the windows-figma track. Returns null when
+    /// A release track and where its package goes. The browser installers install theirs through
+    /// the same static code as this one (<see cref="CheckAsync"/>, <see cref="InstallReleaseAsync"/>).
+    /// </summary>
+    public sealed record ReleaseTrack(string Track, string ZipName, string InstallDir, string ExeName, string LogTag)
+    {
+        public string ExePath => Path.Combine(InstallDir, ExeName);
+    }
+
+    private static ReleaseTrack Figma => new("windows-figma", "ValneTiaFigma-Windows.zip", InstallDir, "ValneTiaFigma.exe", "figma-installer");
+
+    public Task<RemoteRelease?> CheckForUpdateAsync(CancellationToken ct = default) => CheckAsync(_config, Figma, ct);
+
+    /// <summary>
+    /// Probes the server for the track. Returns null when
     /// nothing has been uploaded yet (track is empty) or the request fails.
     /// </summary>
-    public async Task<RemoteRelease?> CheckForUpdateAsync(CancellationToken ct = default)
+    public static async Task<RemoteRelease?> CheckAsync(ConfigService config, ReleaseTrack track, CancellationToken ct = default)
     {
         try
         {
-            using var http = NewHttp();
-            var url = _config.ServerUrl.TrimEnd('/')
-                      + "/dev-release/windows-figma/info";
+            using var http = NewHttp(config);
+            var url = config.ServerUrl.TrimEnd('/')
+                      + $"/dev-release/{track.Track}/info";
             using var resp = await http.GetAsync(url, ct);
             // A 404 means nothing has been uploaded to the track, so it is not logged as a
             // failure.
@@ -94,7 +107,7 @@ public sealed class FigmaInstaller
         }
         catch (Exception ex)
         {
-            LogService.Warn($"[figma-installer] CheckForUpdate failed: {ex.Message}");
+            LogService.Warn($"[{track.LogTag}] CheckForUpdate failed: {ex.Message}");
             return null;
         }
     }
@@ -110,7 +123,7 @@ public sealed class FigmaInstaller
         await _gate.WaitAsync(ct);
         try
         {
-            KillFigmaProcesses();
+            KillProcesses(Figma.ExeName);
             if (Directory.Exists(InstallDir))
             {
                 try { Directory.Delete(InstallDir, recursive: true); }
@@ -127,28 +140,38 @@ public sealed class FigmaInstaller
         finally { _gate.Release(); }
     }
 
-    private async Task<bool> DoInstallAsync(IProgress<InstallProgress>? progress, CancellationToken ct, bool isUpdate)
+    private Task<bool> DoInstallAsync(IProgress<InstallProgress>? progress, CancellationToken ct, bool isUpdate)
+        => InstallReleaseAsync(_gate, _config, Figma, "https://dl.downloads.example/ValneTiaFigma-Windows.zip",
+                               InstalledVersion, progress, ct, isUpdate);
+
+    /// <summary>
+    /// Checks the track, then downloads, verifies and extracts its package into the track's folder
+    /// and writes the installed-version marker there. <paramref name="installedVersion"/> is the
+    /// marker's version, for the reinstall no-op.
+    /// </summary>
+    public static async Task<bool> InstallReleaseAsync(SemaphoreSlim gate, ConfigService config, ReleaseTrack track,
+        string downloadUrl, string? installedVersion, IProgress<InstallProgress>? progress, CancellationToken ct, bool isUpdate)
     {
         // The gate lets only one install, update or uninstall run at a time. A second caller waits
         // until the first one finishes.
-        await _gate.WaitAsync(ct);
+        await gate.WaitAsync(ct);
         try
         {
             Report(progress, "Checking for updates", 0);
 
-            var release = await CheckForUpdateAsync(ct);
+            var release = await CheckAsync(config, track, ct);
             // A release without a hash cannot be verified, so it is treated the same as no
             // release.
             if (release is null || string.IsNullOrEmpty(release.Sha256))
             {
-                Report(progress, "Error", 0, "windows-figma dev-channel is empty or unreachable");
+                Report(progress, "Error", 0, $"{track.Track} dev-channel is empty or unreachable");
                 return false;
             }
 
             // Reinstalling the same or an older version is a no-op.
-            if (!isUpdate && GetState() == State.Installed)
+            if (!isUpdate && File.Exists(track.ExePath))
             {
-                var cur = InstalledVersion;
+                var cur = installedVersion;
                 if (cur is not null && CompareVersion(cur, release.Version) >= 0)
                 {
                     Report(progress, "Already installed", 1, $"v{cur} matches the latest release");
@@ -160,43 +183,11 @@ public sealed class FigmaInstaller
             string tempZip = Path.Combine(Path.GetTempPath(), $"valnetia-figma-{Guid.NewGuid():N}.zip");
             try
             {
-                Report(progress, "Downloading", 0, $"{"ValneTiaFigma-Windows.zip"} · v{release.Version} ({release.Bytes / (1024 * 1024)} MB)");
-                string downloadUrl = "https://dl.downloads.example/ValneTiaFigma-Windows.zip";
-                string actualSha;
-                {
-                    using var http = NewHttp();
-                    // A longer timeout replaces the 30-second default, because this request covers
-                    // the whole package body.
-                    http.Timeout = TimeSpan.FromMinutes(10);
-                    // ResponseHeadersRead streams the body instead of buffering it in memory, so
-                    // the hash and progress are computed while it downloads.
-                    using var resp = await http.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, ct);
-                    resp.EnsureSuccessStatusCode();
-                    // Without a Content-Length header, the size reported by the info endpoint is
-                    // used. If both are 0, no download progress is reported.
-                    long total = resp.Content.Headers.ContentLength ?? release.Bytes;
-
-                    using var src = await resp.Content.ReadAsStreamAsync(ct);
-                    using var dst = File.Create(tempZip);
-                    using var sha = SHA256.Create();
-
-                    var buf = new byte[256 * 1024];
-                    long read = 0;
-                    int n;
-                    while ((n = await src.ReadAsync(buf.AsMemory(0, buf.Length), ct)) > 0)
-                    {
-                        await dst.WriteAsync(buf.AsMemory(0, n), ct);
-                        sha.TransformBlock(buf, 0, n, null, 0);
-                        read += n;
-                        // The download takes the 0 to 0.6 range of the overall progress.
-                        if (total > 0) Report(progress, "Downloading", read / (double)total * 0.6,
-                                              $"{"ValneTiaFigma-Windows.zip"} · {read / (1024 * 1024)} / {total / (1024 * 1024)} MB");
-                    }
-                    await dst.FlushAsync(ct);
-                    // The hash must be finalized before reading Hash, which is null until then.
-                    sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
-                    actualSha = Convert.ToHexString(sha.Hash!).ToLowerInvariant();
-                }
+                Report(progress, "Downloading", 0, $"{track.ZipName} · v{release.Version} ({release.Bytes / (1024 * 1024)} MB)");
+                // The download takes the 0 to 0.6 range of the overall progress.
+                string actualSha = await DownloadAsync(config, downloadUrl, tempZip, release.Bytes, (read, total) =>
+                    Report(progress, "Downloading", read / (double)total * 0.6,
+                           $"{track.ZipName} · {read / (1024 * 1024)} / {total / (1024 * 1024)} MB"), ct);
 
                 Report(progress, "Verifying SHA-256", 0.62);
                 // The server hash is lowercased so an uppercase hex value from the info endpoint
@@ -208,19 +199,19 @@ public sealed class FigmaInstaller
                     return false;
                 }
 
-                Report(progress, "Closing running figma", 0.65);
+                Report(progress, "Closing running " + track.ExeName, 0.65);
                 // Running copies are stopped before extracting, because a running exe keeps its
                 // files locked and ExtractToFile would fail on them.
-                KillFigmaProcesses();
+                KillProcesses(track.ExeName);
 
                 Report(progress, "Extracting", 0.7);
-                Directory.CreateDirectory(InstallDir);
+                Directory.CreateDirectory(track.InstallDir);
 
                 // Wipe old install for in-place update so files left over from
                 // prior versions don't linger next to the fresh bundle.
                 if (isUpdate)
                 {
-                    foreach (var child in Directory.EnumerateFileSystemEntries(InstallDir))
+                    foreach (var child in Directory.EnumerateFileSystemEntries(track.InstallDir))
                     {
                         try
                         {
@@ -229,7 +220,7 @@ public sealed class FigmaInstaller
                         }
                         catch (Exception ex)
                         {
-                            LogService.Warn($"[figma-installer] pre-clear {child}: {ex.Message}");
+                            LogService.Warn($"[{track.LogTag}] pre-clear {child}: {ex.Message}");
                         }
                     }
                 }
@@ -246,14 +237,14 @@ public sealed class FigmaInstaller
                         // separator), so they only create a directory.
                         if (string.IsNullOrEmpty(e.Name))
                         {
-                            Directory.CreateDirectory(Path.Combine(InstallDir, e.FullName));
+                            Directory.CreateDirectory(Path.Combine(track.InstallDir, e.FullName));
                             continue;
                         }
-                        var target = Path.Combine(InstallDir, e.FullName);
+                        var target = Path.Combine(track.InstallDir, e.FullName);
                         // Any entry whose resolved path does not start with the install folder
                         // aborts the whole extraction. Files already written stay in place and the
                         // marker is not rewritten.
-                        if (!Path.GetFullPath(target).StartsWith(Path.GetFullPath(InstallDir), StringComparison.OrdinalIgnoreCase))
+                        if (!Path.GetFullPath(target).StartsWith(Path.GetFullPath(track.InstallDir), StringComparison.OrdinalIgnoreCase))
                             throw new IOException("zip entry escapes install dir: " + e.FullName);
                         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                         e.ExtractToFile(target, overwrite: true);
@@ -271,20 +262,20 @@ public sealed class FigmaInstaller
                 }
 
                 Report(progress, "Validating", 0.94);
-                if (!File.Exists(InstalledExePath))
+                if (!File.Exists(track.ExePath))
                 {
-                    Report(progress, "Error", 0, "extract missing ValneTiaFigma.exe");
+                    Report(progress, "Error", 0, "extract missing " + track.ExeName);
                     return false;
                 }
 
                 Report(progress, "Removing Mark-of-the-Web", 0.96);
-                TryRemoveMotwRecursive(InstallDir);
+                TryRemoveMotwRecursive(track.InstallDir);
                 // The marker is written only after validation and has the form "version|gitsha". A
                 // null GitSha leaves "version|", which reads back as an empty git sha.
-                File.WriteAllText(Path.Combine(InstallDir, "installed-version.txt"),
+                File.WriteAllText(Path.Combine(track.InstallDir, "installed-version.txt"),
                     $"{release.Version}|{release.GitSha}");
                 Report(progress, "Done", 1, $"v{release.Version}");
-                LogService.Info($"[figma-installer] installed v{release.Version} → {InstallDir}");
+                LogService.Info($"[{track.LogTag}] installed v{release.Version} → {track.InstallDir}");
                 return true;
             }
             finally
@@ -294,7 +285,46 @@ public sealed class FigmaInstaller
                 try { if (File.Exists(tempZip)) File.Delete(tempZip); } catch { }
             }
         }
-        finally { _gate.Release(); }
+        finally { gate.Release(); }
+    }
+
+    /// <summary>
+    /// Streams <paramref name="url"/> into <paramref name="path"/> and returns the body's SHA-256 as
+    /// lowercase hex. <paramref name="onProgress"/> gets (bytes read, total) while the total is known.
+    /// </summary>
+    public static async Task<string> DownloadAsync(ConfigService config, string url, string path, long expectedBytes,
+        Action<long, long> onProgress, CancellationToken ct)
+    {
+        using var http = NewHttp(config);
+        // A longer timeout replaces the 30-second default, because this request covers
+        // the whole package body.
+        http.Timeout = TimeSpan.FromMinutes(10);
+        // ResponseHeadersRead streams the body instead of buffering it in memory, so
+        // the hash and progress are computed while it downloads.
+        using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+        resp.EnsureSuccessStatusCode();
+        // Without a Content-Length header, the size reported by the info endpoint is
+        // used. If both are 0, no download progress is reported.
+        long total = resp.Content.Headers.ContentLength ?? expectedBytes;
+
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
+        using var dst = File.Create(path);
+        using var sha = SHA256.Create();
+
+        var buf = new byte[256 * 1024];
+        long read = 0;
+        int n;
+        while ((n = await src.ReadAsync(buf.AsMemory(0, buf.Length), ct)) > 0)
+        {
+            await dst.WriteAsync(buf.AsMemory(0, n), ct);
+            sha.TransformBlock(buf, 0, n, null, 0);
+            read += n;
+            if (total > 0) onProgress(read, total);
+        }
+        await dst.FlushAsync(ct);
+        // The hash must be finalized before reading Hash, which is null until then.
+        sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+        return Convert.ToHexString(sha.Hash!).ToLowerInvariant();
     }
 
     /// <summary>Launch the installed ValneTiaFigma.exe detached. No-op if not installed.</summary>
@@ -317,9 +347,9 @@ public sealed class FigmaInstaller
         }
     }
 
-    private static void KillFigmaProcesses()
+    private static void KillProcesses(string exeName)
     {
-        foreach (var n in new[] { "ValneTiaFigma", "ValneTiaFigma.exe" })
+        foreach (var n in new[] { Path.GetFileNameWithoutExtension(exeName), exeName })
         {
             try
             {
@@ -350,14 +380,14 @@ public sealed class FigmaInstaller
         catch { }
     }
 
-    private HttpClient NewHttp()
+    internal static HttpClient NewHttp(ConfigService config)
     {
         var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         // The Bearer header is only sent when an access key is configured. The device id is always
         // sent.
-        if (!string.IsNullOrEmpty(_config.AccessKey))
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _config.AccessKey);
-        http.DefaultRequestHeaders.Add("X-Device-Id", _config.DeviceId);
+        if (!string.IsNullOrEmpty(config.AccessKey))
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", config.AccessKey);
+        http.DefaultRequestHeaders.Add("X-Device-Id", config.DeviceId);
         return http;
     }
 

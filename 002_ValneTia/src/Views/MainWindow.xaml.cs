@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using ValneTia.Helpers;
 using ValneTia.Services;
@@ -35,6 +36,7 @@ public partial class MainWindow : Window
         {
             await vm.StartAsync();
             ShowTab(vm.SelectedTab);
+            await CheckForUpdatesAsync(manual: false);
         };
     }
 
@@ -45,6 +47,10 @@ public partial class MainWindow : Window
         var menu = new WinForms.ContextMenuStrip { Renderer = new DarkMenuRenderer() };
         menu.Items.Add("Show / hide", null, (_, _) => ToggleVisible());
         menu.Items.Add("Logs", null, (_, _) => LogViewerWindow.ShowOrFocus());
+        menu.Items.Add("Check for updates", null, async (_, _) => await CheckForUpdatesAsync(manual: true));
+        menu.Items.Add("ValneTia Browser…", null, async (_, _) => await ShowBrowserInstallAsync(App.Services.GetRequiredService<BrowserInstaller>()));
+        menu.Items.Add("ValneTia Browser (Brave)…", null, async (_, _) => await ShowBrowserInstallAsync(App.Services.GetRequiredService<BraveBrowserInstaller>()));
+        menu.Items.Add("ValneTia Figma…", null, async (_, _) => await OpenFigmaAsync());
         menu.Items.Add(new WinForms.ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => ExitApp());
         var tray = new WinForms.NotifyIcon
@@ -230,5 +236,86 @@ public partial class MainWindow : Window
         new SettingsPopup(_vm.AccountStatus, $"CLI command: {_config.ClaudeCodeCommand}", models,
             _shownTab?.SelectedModel ?? _config.Model, _config.IsLoggedIn, _vm) { Owner = this }.ShowDialog();
         RefreshModels();
+    }
+
+    // ── Account ───────────────────────────────────────────────────────────
+
+    private string CreditsText => $"${_config.ServerConfig?.Credits ?? 0:0.00}";
+
+    private void Account_Click(object sender, RoutedEventArgs e)
+    {
+        var name = _config.ServerConfig?.UserName ?? "";
+        var email = _config.ServerConfig?.UserEmail ?? "";
+        var initials = string.Concat((name.Length > 0 ? name : email)
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(w => char.ToUpperInvariant(w[0])));
+        var popup = new AccountPopup(name, email, initials, CreditsText)
+            { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        popup.ShowDialog();
+        if (!popup.LogoutRequested) return;
+        _config.Logout();
+        foreach (var tab in _vm.Tabs) tab.NotifyCanSendChanged();
+        // The settings popup is where an access key is entered.
+        Settings_Click(sender, e);
+    }
+
+    private void TopUp_Click(object sender, RoutedEventArgs e) =>
+        new TopUpPopup(CreditsText, _config.AccessKey) { Owner = this }.ShowDialog();
+
+    private void PCoin_Click(object sender, RoutedEventArgs e) =>
+        new PCoinPopup(_config.AccessKey) { Owner = this }.ShowDialog();
+
+    private void Referral_Click(object sender, RoutedEventArgs e) =>
+        new ReferralWindow(_config) { Owner = this }.ShowDialog();
+
+    private void Share_Click(object sender, RoutedEventArgs e) =>
+        new ShareDeviceDialog(_config.DeviceId, Environment.MachineName, _config.ServerUrl, _config.AccessKey) { Owner = this }.ShowDialog();
+
+    // ── Updates and companion installs ────────────────────────────────────
+
+    /// <summary>
+    /// Offers a newer build of the running channel: the dev track on a dev build, releases
+    /// otherwise. A manual check also says when there is none.
+    /// </summary>
+    private async Task CheckForUpdatesAsync(bool manual)
+    {
+        var updates = App.Services.GetRequiredService<UpdateService>();
+        bool onDev = string.Equals(UpdateService.Channel, "dev", StringComparison.OrdinalIgnoreCase);
+        try
+        {
+            if (onDev && await updates.CheckDevReleaseAsync() is { } dev)
+                await UpdateDialog.ShowDevAvailableAsync(this, updates, dev, updates.DevDownloadUrl, ExitApp,
+                    () => ManagerConfig.UpdateGitSha(dev.GitSha));
+            else if (!onDev && await updates.CheckForUpdateAsync() is { } info)
+                await UpdateDialog.ShowAvailableAsync(this, updates, info, ExitApp);
+            else if (manual)
+                UpdateDialog.ShowUpToDate(this, onDev);
+        }
+        catch (Exception ex)
+        {
+            LogService.Warn($"[update] check failed: {ex.Message}");
+            if (manual) MessageBox.Show(this, "Could not check for updates: " + ex.Message, "ValneTia");
+        }
+    }
+
+    private async Task ShowBrowserInstallAsync(BrowserInstaller installer)
+    {
+        var mode = installer.GetState() == BrowserInstallState.Installed
+            ? BrowserInstallDialogMode.Update : BrowserInstallDialogMode.Install;
+        new BrowserInstallDialog(installer, mode, await installer.CheckForUpdateAsync()) { Owner = this }.ShowDialog();
+    }
+
+    /// <summary>Starts ValneTia Figma when the latest build is installed; otherwise installs or updates it first.</summary>
+    private async Task OpenFigmaAsync()
+    {
+        var installer = App.Services.GetRequiredService<FigmaInstaller>();
+        var release = await installer.CheckForUpdateAsync();
+        bool installed = installer.GetState() == FigmaInstaller.State.Installed;
+        if (installed && (release is null || FigmaInstaller.CompareVersion(installer.InstalledVersion ?? "0", release.Version) >= 0))
+        {
+            installer.TryLaunch();
+            return;
+        }
+        var mode = installed ? FigmaInstallDialogMode.Update : FigmaInstallDialogMode.Install;
+        if (new FigmaInstallDialog(installer, mode, release) { Owner = this }.ShowDialog() == true) installer.TryLaunch();
     }
 }
