@@ -89,6 +89,10 @@ public partial class App : Application
         services.AddSingleton<ClaudeCodeService>();
         services.AddSingleton<SessionSyncService>();
         services.AddSingleton<MainViewModel>();
+        services.AddSingleton<UpdateService>();
+        services.AddSingleton<FigmaInstaller>();
+        services.AddSingleton<BrowserInstaller>();
+        services.AddSingleton<BraveBrowserInstaller>();
         return services.BuildServiceProvider();
     }
 
