@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using ValneTia.Domain.Net;
 using ValneTia.Services;
+using ValneTia.Services.Browser;
 using ValneTia.Services.Mesh;
 using ValneTia.Services.RemoteDesktop;
 using ValneTia.ViewModels;
@@ -14,6 +15,14 @@ public partial class App : Application
 {
     /// <summary>The program's services; set at startup by whichever program hosts this code.</summary>
     public static IServiceProvider Services { get; set; } = null!;
+
+    private BrowserBridgeServer? _bridge;
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _bridge?.Stop();
+        base.OnExit(e);
+    }
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -62,6 +71,13 @@ public partial class App : Application
                 return;
             }
             await ServiceInstallPrompt.ShowIfNeededAsync();
+            try
+            {
+                var browser = config.BrowserPath is { Length: > 0 } path ? path
+                    : Services.GetRequiredService<BrowserInstaller>().InstalledExePath;
+                _bridge = BrowserBridgeServer.StartFromConfig(new ChromeProcessManager(browser));
+            }
+            catch (Exception ex) { LogService.Warn($"[bridge] not started: {ex.Message}"); }
             _ = MeshController.Instance.KickReconnectIfStuck();
 
             var main = new MainWindow(Services.GetRequiredService<MainViewModel>(),

@@ -29,6 +29,8 @@ public class BrowserInstaller
         _track = track;
     }
 
+    public string InstalledExePath => _track.ExePath;
+
     public BrowserInstallState GetState() =>
         File.Exists(_track.ExePath) ? BrowserInstallState.Installed : BrowserInstallState.NotInstalled;
 
