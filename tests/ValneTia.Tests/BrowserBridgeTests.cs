@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -11,16 +10,9 @@ namespace ValneTia.Tests;
 
 public class BrowserBridgeTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        return port;
-    }
-
     private static (BrowserBridgeServer Server, HttpClient Http, string Url) StartBridge(ChromeProcessManager chrome)
     {
-        var port = FreePort();
+        var port = TestEnv.FreePort();
         var server = new BrowserBridgeServer(chrome, port, "tok");
         server.Start();
         return (server, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") }, $"127.0.0.1:{port}");
@@ -64,7 +56,7 @@ public class BrowserBridgeTests
         using var _d = devtools;
         var chrome = new ChromeProcessManager("/nonexistent/chromium");
         var live = chrome.Add(devtools.Prefixes.Select(p => new Uri(p).Port).Single());
-        var silent = chrome.Add(FreePort());
+        var silent = chrome.Add(TestEnv.FreePort());
         var (server, http, authority) = StartBridge(chrome);
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "tok");
 

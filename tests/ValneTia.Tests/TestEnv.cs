@@ -17,14 +17,17 @@ internal static class TestEnv
         Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", Path.Combine(Root, "claude"));
     }
 
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        return port;
+    }
+
     /// <summary>An HttpListener on a free loopback port; the handler answers each request.</summary>
     public static (HttpListener Listener, string Url) Serve(Func<HttpListenerContext, Task> handler, int port = 0)
     {
-        if (port == 0)
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        }
+        if (port == 0) port = FreePort();
         var url = $"http://127.0.0.1:{port}/";
         var listener = new HttpListener();
         listener.Prefixes.Add(url);

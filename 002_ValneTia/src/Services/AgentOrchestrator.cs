@@ -105,7 +105,7 @@ public sealed class AgentOrchestrator
             P("x", "integer", "left"), P("y", "integer", "top"), P("width", "integer", "width"), P("height", "integer", "height"), format, quality);
 
         Add("run_command", "Runs a command line through cmd.exe; returns its exit code and output.",
-            (a, ct) => shell.RunCommandAsync(a["command"].GetString()!, a.TryGetValue("timeout_seconds", out var t) && t.ValueKind == JsonValueKind.Number ? t.GetInt32() : 60, ct),
+            (a, ct) => shell.RunCommandAsync(a["command"].GetString()!, Int(a, "timeout_seconds", 60), ct),
             P("command", "string", "the command line"), P("timeout_seconds", "integer", "60 by default", false));
         Add("read_file", "Reads a text file.", (a, ct) => files.ReadFileAsync(a["path"].GetString()!, ct), P("path", "string", "file path"));
         Add("write_file", "Creates or replaces a text file.", (a, ct) => files.WriteFileAsync(a["path"].GetString()!, a["content"].GetString()!, ct),
@@ -113,7 +113,7 @@ public sealed class AgentOrchestrator
         Add("delete_file", "Deletes a file.", (a, _) => files.DeleteFileAsync(a["path"].GetString()!), P("path", "string", "file path"));
         Add("list_processes", "The running processes: PID, name, memory.", (a, _) => processes.ListProcessesAsync(a.TryGetValue("filter", out var f) ? f.GetString() : null),
             P("filter", "string", "only names containing this", false));
-        Add("ping", "Pings a host.", (a, ct) => network.PingAsync(a["host"].GetString()!, a.TryGetValue("count", out var c) && c.ValueKind == JsonValueKind.Number ? c.GetInt32() : 4, ct),
+        Add("ping", "Pings a host.", (a, ct) => network.PingAsync(a["host"].GetString()!, Int(a, "count", 4), ct),
             P("host", "string", "host name or address"), P("count", "integer", "echoes to send (4)", false));
         Add("get_system_info", "This computer: name, user, OS, processors, memory, uptime.", (_, _) => systemInfo.GetSystemInfoAsync());
         Add("list_windows", "The visible top-level windows: handle, title, process.", (_, _) => windows.ListWindowsAsync());
@@ -183,6 +183,10 @@ public sealed class AgentOrchestrator
     private static string Str(Dictionary<string, JsonElement> args, string name) =>
         args.TryGetValue(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()!
         : throw new ArgumentException($"missing argument '{name}'");
+
+    /// <summary>An optional integer argument (already checked against its parameter).</summary>
+    private static int Int(Dictionary<string, JsonElement> args, string name, int fallback) =>
+        args.TryGetValue(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : fallback;
 
     /// <summary>Kept apart (and never inlined) so that code which never hosts self-tests, such as
     /// the unit tests, does not load the WPF App type.</summary>

@@ -81,10 +81,22 @@ public partial class MainViewModel : ObservableObject
         if (!accepted)
         {
             LogService.Warn("[login] access key refused by the server");
-            _config.AccessKey = "";
+            _config.Logout();
         }
         else
             _ = ServiceIpcClient.PushCredentialsAsync(_config.DeviceId, _config.AccessKey, _config.ServerUrl, _config.Model);
+        OnLoginChanged();
+    }
+
+    public void Logout()
+    {
+        _config.Logout();
+        OnLoginChanged();
+    }
+
+    /// <summary>Sending and the mic depend on the login and the server configuration.</summary>
+    private void OnLoginChanged()
+    {
         foreach (var tab in Tabs)
         {
             tab.NotifyCanSendChanged();

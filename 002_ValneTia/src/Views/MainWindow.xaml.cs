@@ -294,8 +294,7 @@ public partial class MainWindow : Window
             { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         popup.ShowDialog();
         if (!popup.LogoutRequested) return;
-        _config.Logout();
-        foreach (var tab in _vm.Tabs) tab.NotifyCanSendChanged();
+        _vm.Logout();
         // The settings popup is where an access key is entered.
         Settings_Click(sender, e);
     }
