@@ -2,7 +2,7 @@ using System;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using ValneTia.Services.RemoteDesktop.Common;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 namespace ValneTia.Services.RemoteDesktop.WinTarget;
 
