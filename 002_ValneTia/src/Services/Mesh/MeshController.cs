@@ -23,6 +23,9 @@ public partial class MeshController : ObservableObject
     private readonly MeshPrefs _prefs = new();
     // One sync at a time, so a slow heartbeat cannot land after a later Disable.
     private readonly SemaphoreSlim _gate = new(1, 1);
+    // While the mesh is on, a sync repeats on its own so peers, presence and errors stay current.
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(30);
+    private readonly Timer _heartbeat;
 
     [ObservableProperty] private MeshConnState _state;
     [ObservableProperty] private string _statusText = "";
@@ -35,6 +38,7 @@ public partial class MeshController : ObservableObject
     {
         _config = config;
         _tunnel = tunnel;
+        _heartbeat = new Timer(_ => _ = SyncAsync());
     }
 
     public bool Enabled => _prefs.Enabled;
@@ -104,6 +108,7 @@ public partial class MeshController : ObservableObject
         }
         finally
         {
+            _heartbeat.Change(_prefs.Enabled ? HeartbeatInterval : Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             _gate.Release();
         }
     }
