@@ -4,8 +4,8 @@
 It speaks the CLI's stream-json on stdin/stdout as ClaudeCodeService uses it: user messages in,
 system/init, replayed user messages, text deltas, the assistant message and a result (cost 0) out.
 Each message is answered from its own text. Sessions are kept as the CLI keeps them, one JSON line
-per message in CLAUDE_CONFIG_DIR (else ~/.claude)/projects/<folder>/<id>.jsonl, and --resume
-continues one. Messages that arrive while one is answered are
+per message (with its cwd) in CLAUDE_CONFIG_DIR (else ~/.claude)/projects/<working folder>/<id>.jsonl,
+and --resume continues one of the folder it runs in. Messages that arrive while one is answered are
 queued; a control_request "cancel_queued_command" removes one that has not been read yet.
 """
 import json, os, sys, threading, time, uuid
@@ -25,23 +25,20 @@ if arg("--input-format") != "stream-json" or arg("--output-format") != "stream-j
 
 projects = os.path.join(os.environ.get("CLAUDE_CONFIG_DIR") or os.path.expanduser("~/.claude"), "projects")
 session = arg("--resume") or str(uuid.uuid4())
-store = os.path.join(projects, "".join(c if c.isalnum() else "-" for c in os.getcwd()), session + ".jsonl")
+store = os.path.join(projects, "".join(c if c.isascii() and c.isalnum() else "-" for c in os.getcwd()), session + ".jsonl")
 turns = 0
 if arg("--resume"):
-    found = [os.path.join(projects, d, session + ".jsonl") for d in os.listdir(projects)] if os.path.isdir(projects) else []
-    found = [f for f in found if os.path.exists(f)]
-    if not found:
+    if not os.path.exists(store):
         emit({"type": "result", "subtype": "error", "is_error": True, "session_id": session,
               "result": "No conversation found with session ID: " + session, "total_cost_usd": 0})
         sys.exit(1)
-    store = found[0]
     with open(store) as f:
         turns = sum(1 for line in f if json.loads(line).get("type") == "user")
 os.makedirs(os.path.dirname(store), exist_ok=True)
 
 def record(kind, message):
     with open(store, "a") as f:
-        f.write(json.dumps({"type": kind, "sessionId": session, "message": message,
+        f.write(json.dumps({"type": kind, "sessionId": session, "cwd": os.getcwd(), "message": message,
                             "timestamp": time.strftime("%Y-%m-%dT%H:%M:%SZ", time.gmtime())}) + "\n")
 
 emit({"type": "system", "subtype": "init", "session_id": session, "model": arg("--model")})

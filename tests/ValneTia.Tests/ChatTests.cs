@@ -45,9 +45,47 @@ public class ChatTests
         var again = await Turn(cli, "again", session, new EngineInput());
         Assert.Equal(session, again[0].SessionId);
         Assert.Contains("message 2 of this session", again.Single(e => e.Type == "assistant").Text);
+    }
 
-        var unknown = await Turn(cli, "x", "no-such-session", new EngineInput());
-        Assert.Contains(unknown, e => e.Type == "error" && e.Text.Contains("No conversation found"));
+    [Fact]
+    public async Task Resume_FindsTheSession_WhereverTheProgramWasStarted_AndInTheFolderItRecorded()
+    {
+        var startedIn = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(TestEnv.Root, "start-a")).FullName;
+            var session = (await Turn(new ClaudeCodeService(StubConfig()), "hello", null, new EngineInput()))[0].SessionId!;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(TestEnv.Root, "start-b")).FullName;
+            var again = await Turn(new ClaudeCodeService(StubConfig()), "again", session, new EngineInput());
+            Assert.Contains("message 2 of this session", again.Single(e => e.Type == "assistant").Text);
+        }
+        finally { Environment.CurrentDirectory = startedIn; }
+
+        // A session of another project folder, as the session browser lists it.
+        var project = Directory.CreateDirectory(Path.Combine(TestEnv.Root, "project")).FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(TestEnv.Root, "claude", "projects",
+            new string(project.Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-').ToArray()))).FullName;
+        File.WriteAllText(Path.Combine(folder, "elsewhere.jsonl"),
+            $"{{\"type\":\"user\",\"cwd\":{System.Text.Json.JsonSerializer.Serialize(project)},\"message\":{{\"role\":\"user\",\"content\":\"hi\"}}}}\n");
+        var resumed = await Turn(new ClaudeCodeService(StubConfig()), "more", "elsewhere", new EngineInput());
+        Assert.Contains("message 2 of this session", resumed.Single(e => e.Type == "assistant").Text);
+    }
+
+    [Fact]
+    public async Task ServerOnlySession_IsFetchedThenResumed_AndAMissingOneFails()
+    {
+        var (server, url) = TestEnv.Serve(ctx => ctx.Request.Url!.AbsolutePath == "/app/sessions/remote-2"
+            ? TestEnv.Reply(ctx, "{\"type\":\"user\",\"message\":{\"role\":\"user\",\"content\":\"from the server\"}}\n")
+            : TestEnv.Reply(ctx, "{}", 404));
+        using var _ = server;
+        var config = StubConfig();
+        config.ServerUrl = url;
+        var cli = new ClaudeCodeService(config);
+
+        var resumed = await Turn(cli, "go on", "remote-2", new EngineInput());
+        Assert.Contains("message 2 of this session", resumed.Single(e => e.Type == "assistant").Text);
+        var missing = await Turn(cli, "x", "no-such-session", new EngineInput());
+        Assert.Contains(missing, e => e.Type == "error" && e.Text.Contains("No conversation found"));
     }
 
     [Fact]
@@ -55,7 +93,7 @@ public class ChatTests
     {
         var cli = new ClaudeCodeService(StubConfig());
         var input = new EngineInput();
-        Assert.False(input.TrySend("too early", "u0"));
+        Assert.True(input.TrySend("held before the start", "u0"));
         Task<bool?>? cancel = null, cancelAgain = null;
         var events = await Turn(cli, string.Join(' ', Enumerable.Repeat("word", 60)), null, input, e =>
         {
@@ -70,9 +108,10 @@ public class ChatTests
         });
         Assert.True(await cancel!);
         Assert.False(await cancelAgain!);
+        Assert.Contains(events, e => e.Type == "user_replay" && e.CommandUuid == "u0");
         Assert.Contains(events, e => e.Type == "user_replay" && e.CommandUuid == "u1");
         Assert.DoesNotContain(events, e => e.Type == "user_replay" && e.CommandUuid == "u2");
-        Assert.Equal(2, events.Count(e => e.Type == "result"));
+        Assert.Equal(3, events.Count(e => e.Type == "result"));
         Assert.Contains("queued one", events.Last(e => e.Type == "assistant").Text);
         Assert.False(input.TrySend("after the turn", "u3"));
         Assert.Null(await input.CancelQueuedAsync("u3"));

@@ -20,20 +20,23 @@ public sealed class ClaudeCodeEvent
 
 /// <summary>
 /// Runs the Claude Code CLI for one turn: stream-json on stdin and stdout, <c>--resume</c> with the
-/// session id, the chosen model, and ValneTia.Mcp as its tool server. The command that starts the
-/// CLI comes from <see cref="ConfigService.ClaudeCodeCommand"/>.
+/// session id, the chosen model, and ValneTia.Mcp as its tool server, in the working folder
+/// <see cref="SessionSyncService.WorkingFolderAsync"/> gives. The command that starts the CLI comes
+/// from <see cref="ConfigService.ClaudeCodeCommand"/>.
 /// </summary>
 public sealed class ClaudeCodeService
 {
     private readonly ConfigService _config;
+    private readonly SessionSyncService _sessions;
 
-    public ClaudeCodeService(ConfigService config) => _config = config;
+    public ClaudeCodeService(ConfigService config) => (_config, _sessions) = (config, new SessionSyncService(config));
 
     public async IAsyncEnumerable<ClaudeCodeEvent?> RunAsync(string prompt, string? resumeSessionId,
         string? appendSystemPrompt, string model, EngineInput input,
         [EnumeratorCancellation] CancellationToken ct = default)
     {
         var psi = BuildStartInfo(resumeSessionId, appendSystemPrompt, model);
+        psi.WorkingDirectory = await _sessions.WorkingFolderAsync(resumeSessionId, ct);
         using var process = Process.Start(psi)
             ?? throw new InvalidOperationException($"could not start the Claude Code CLI ({psi.FileName})");
         var stderr = process.StandardError.ReadToEndAsync(CancellationToken.None);

@@ -19,6 +19,8 @@ public sealed class EngineInput
     private Process? _process;
     private StreamWriter? _stdin;
     private bool _closed;
+    // Messages sent before the CLI is attached; they follow its first message.
+    private readonly List<object> _early = new();
 
     /// <summary>True while a message sent into this turn has not been taken or removed by the CLI.</summary>
     internal bool HasOutstanding { get { lock (_lock) return _outstanding.Count > 0; } }
@@ -32,14 +34,27 @@ public sealed class EngineInput
         }
     }
 
-    internal void SendFirst(string prompt) => Write(UserMessage(prompt, Guid.NewGuid().ToString(), "now"));
+    internal void SendFirst(string prompt)
+    {
+        lock (_lock)
+        {
+            Write(UserMessage(prompt, Guid.NewGuid().ToString(), "now"));
+            foreach (var message in _early) Write(message);
+            _early.Clear();
+        }
+    }
 
-    /// <summary>Queues a message into the running turn; false when there is no live CLI to take it.</summary>
+    /// <summary>
+    /// Queues a message into the turn (held until the CLI starts); false once the turn's input
+    /// has ended or the CLI can no longer take it.
+    /// </summary>
     public bool TrySend(string text, string uuid, string priority = "next")
     {
         lock (_lock)
         {
-            if (!Write(UserMessage(text, uuid, priority))) return false;
+            var message = UserMessage(text, uuid, priority);
+            if (_stdin == null && !_closed) _early.Add(message);
+            else if (!Write(message)) return false;
             _outstanding.Add(uuid);
             return true;
         }

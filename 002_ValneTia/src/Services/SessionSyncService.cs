@@ -83,6 +83,51 @@ public sealed class SessionSyncService
         }
     }
 
+    /// <summary>
+    /// The folder the CLI runs in for a turn. The CLI keeps sessions per working folder and
+    /// <c>--resume</c> looks only in its own, so a session resumes in the folder its transcript
+    /// records (<c>cwd</c>). New sessions run in the user's profile folder; a session only on the
+    /// server is first fetched into that folder's transcripts.
+    /// </summary>
+    public async Task<string> WorkingFolderAsync(string? sessionId, CancellationToken ct)
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        if (string.IsNullOrEmpty(sessionId)) return home;
+        var local = Directory.Exists(ProjectsDir)
+            ? Directory.EnumerateFiles(ProjectsDir, sessionId + ".jsonl", SearchOption.AllDirectories).FirstOrDefault() : null;
+        if (local != null) return RecordedFolder(local) ?? home;
+        try
+        {
+            using var http = Client();
+            var transcript = await http.GetByteArrayAsync(Url(sessionId), ct);
+            var file = Path.Combine(ProjectsDir, ProjectFolderName(home), sessionId + ".jsonl");
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            await File.WriteAllBytesAsync(file, transcript, ct);
+        }
+        catch (Exception ex) { LogService.Warn($"[sessions] fetching {sessionId} failed: {ex.Message}"); }
+        return home;
+    }
+
+    /// <summary>The CLI's transcript folder name for a working folder: every other character than A-Z, a-z, 0-9 becomes '-'.</summary>
+    private static string ProjectFolderName(string folder) =>
+        new(folder.Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-').ToArray());
+
+    /// <summary>The <c>cwd</c> of a transcript's lines that belongs to the folder it is kept in.</summary>
+    private static string? RecordedFolder(string file)
+    {
+        var folderName = Path.GetFileName(Path.GetDirectoryName(file));
+        foreach (var line in File.ReadLines(file))
+        {
+            try
+            {
+                if (JsonDocument.Parse(line).RootElement.TryGetProperty("cwd", out var cwd)
+                    && cwd.GetString() is { } folder && ProjectFolderName(folder) == folderName) return folder;
+            }
+            catch (JsonException) { /* a line this reader doesn't know */ }
+        }
+        return null;
+    }
+
     /// <summary>Title (the last summary, else the first user message), model and time of a transcript.</summary>
     private static SessionInfo ReadLocal(string file)
     {

@@ -280,6 +280,7 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
             }
 
             var result = AddAttachmentsBatch(new[] { name });
+            if (result.Added == 0) System.IO.File.Delete(name);
             return result.Added > 0 || result.ExceededLimit;
         }
         catch (Exception ex)

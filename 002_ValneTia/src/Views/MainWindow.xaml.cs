@@ -177,7 +177,12 @@ public partial class MainWindow : Window
     {
         if (_shownTab == null) return;
         if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && Clipboard.ContainsImage())
+        {
+            var before = _shownTab.PendingAttachments.Count;
+            // Handled with nothing added means the tab was already at its cap.
             e.Handled = _shownTab.AddImageFromClipboard();
+            if (e.Handled && _shownTab.PendingAttachments.Count == before) WarnAttachmentCap(1);
+        }
         else if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
         {
             Composer.SelectedText = Environment.NewLine;
@@ -212,9 +217,12 @@ public partial class MainWindow : Window
     private void AddAttachments(IReadOnlyList<string> paths)
     {
         if (_shownTab?.AddAttachmentsBatch(paths) is { ExceededLimit: true } result)
-            MessageBox.Show(this, $"At most {result.Cap} attachments: {result.Current} attached, {result.Skipped} more chosen.",
-                "ValneTia", MessageBoxButton.OK, MessageBoxImage.Warning);
+            WarnAttachmentCap(result.Skipped);
     }
+
+    private void WarnAttachmentCap(int skipped) =>
+        MessageBox.Show(this, $"At most {ChatTabViewModel.MaxAttachments} attachments: {_shownTab!.PendingAttachments.Count} attached, {skipped} more chosen.",
+            "ValneTia", MessageBoxButton.OK, MessageBoxImage.Warning);
 
     private void Export_Click(object sender, RoutedEventArgs e)
     {
