@@ -36,9 +36,10 @@ public sealed class McpServer
                 {
                     var args = request.Params?.Arguments?.ToDictionary(kv => kv.Key, kv => kv.Value) ?? new();
                     var result = await _orchestrator.ExecuteToolAsync(request.Params?.Name ?? "", args, token);
+                    var text = new TextContentBlock { Text = result?.Text ?? "" };
                     return new CallToolResult
                     {
-                        Content = [new TextContentBlock { Text = result?.Text ?? "" }],
+                        Content = result?.Image is { } image ? [text, ImageContentBlock.FromBytes(image.Data, image.MimeType)] : [text],
                         IsError = result?.IsError ?? false,
                     };
                 },

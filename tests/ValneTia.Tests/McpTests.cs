@@ -54,6 +54,38 @@ public class McpTests
     }
 
     [Fact]
+    public async Task ScreenCapture_ReachesTheClientAsTextAndImage_HelperErrorIsAnError()
+    {
+        // A script in the input helper's place: a region capture answers with an image, anything else with an error.
+        var helper = Path.Combine(AppContext.BaseDirectory, "ValneTia.InputHelper.exe");
+        File.WriteAllText(helper, """
+            #!/bin/sh
+            read line
+            case "$line" in *screen_capture_region*) echo '{"ok":true,"text":"region 2x1","image":{"data":"iVBORw0KGgo=","mime":"image/png"}}';;
+            *) echo '{"ok":false,"error":"no window titled nope"}';; esac
+            """);
+        File.SetUnixFileMode(helper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var toServer = new Pipe();
+        var toClient = new Pipe();
+        var serving = new McpServer(NewOrchestrator()).RunAsync(toServer.Reader.AsStream(), toClient.Writer.AsStream());
+        var client = await McpClient.CreateAsync(new StreamClientTransport(toServer.Writer.AsStream(), toClient.Reader.AsStream()));
+
+        var shot = await client.CallToolAsync("screen_capture_region", new Dictionary<string, object?> { ["x"] = 0, ["y"] = 0, ["width"] = 2, ["height"] = 1 });
+        Assert.NotEqual(true, shot.IsError);
+        Assert.Equal("region 2x1", ((TextContentBlock)shot.Content[0]).Text);
+        var image = (ImageContentBlock)shot.Content[1];
+        Assert.Equal("image/png", image.MimeType);
+        Assert.Equal(Convert.FromBase64String("iVBORw0KGgo="), image.DecodedData.ToArray());
+        var failed = await client.CallToolAsync("screen_capture_window_by_title", new Dictionary<string, object?> { ["window_title"] = "nope" });
+        Assert.True(failed.IsError);
+        Assert.Equal("Error: no window titled nope", ((TextContentBlock)Assert.Single(failed.Content)).Text);
+
+        await client.DisposeAsync();
+        await toServer.Writer.CompleteAsync();
+        await serving.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task ExecuteTool_UnknownToolAndBadArguments_GiveErrorResults()
     {
         var orchestrator = NewOrchestrator();

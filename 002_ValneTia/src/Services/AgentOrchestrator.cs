@@ -5,15 +5,18 @@ using ValneTia.Services.Testing;
 
 namespace ValneTia.Services;
 
-/// <summary>The outcome of one tool call.</summary>
-public sealed record ToolResult(string? Text, bool IsError = false);
+/// <summary>The outcome of one tool call; a screenshot tool gives its image beside the text.</summary>
+public sealed record ToolResult(string? Text, bool IsError = false, ToolImage? Image = null);
+
+/// <summary>An image a tool gives: its bytes and MIME type.</summary>
+public sealed record ToolImage(byte[] Data, string MimeType);
 
 /// <summary>A tool the agent can call: its name, description, JSON input schema and handler.</summary>
 public sealed record AgentTool(
     string Name,
     string Description,
     JsonElement InputSchema,
-    Func<Dictionary<string, JsonElement>, CancellationToken, Task<string>> Handler);
+    Func<Dictionary<string, JsonElement>, CancellationToken, Task<ToolResult>> Handler);
 
 /// <summary>
 /// Holds the agent's tools and runs them by name. The MCP server lists and calls them; voice tool
@@ -132,7 +135,7 @@ public sealed class AgentOrchestrator
             return new ToolResult($"Unknown tool: {toolName}", IsError: true);
         try
         {
-            return new ToolResult(await tool.Handler(args, ct));
+            return await tool.Handler(args, ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
@@ -147,8 +150,12 @@ public sealed class AgentOrchestrator
 
     private static Param P(string name, string type, string description, bool required = true) => new(name, type, description, required);
 
+    /// <summary>Declares a tool that answers with text.</summary>
+    private void Add(string name, string description, Func<Dictionary<string, JsonElement>, CancellationToken, Task<string>> handler, params Param[] parameters) =>
+        Add(name, description, async (a, ct) => new ToolResult(await handler(a, ct)), parameters);
+
     /// <summary>Declares a tool; its handler runs only once the arguments fit the parameters.</summary>
-    private void Add(string name, string description, Func<Dictionary<string, JsonElement>, CancellationToken, Task<string>> handler, params Param[] parameters)
+    private void Add(string name, string description, Func<Dictionary<string, JsonElement>, CancellationToken, Task<ToolResult>> handler, params Param[] parameters)
     {
         var schema = new JsonObject
         {

@@ -10,8 +10,8 @@ namespace ValneTia.Services;
 public class ScreenCaptureService
 {
     /// <summary>Runs one <c>screen_capture_*</c> action with its arguments; returns the helper's
-    /// description and the image as "MIME base64 (N chars):" and the data, or throws its error.</summary>
-    public async Task<string> CaptureAsync(string action, IReadOnlyDictionary<string, JsonElement> args, CancellationToken ct = default)
+    /// description as the text and its image, or throws its error.</summary>
+    public async Task<ToolResult> CaptureAsync(string action, IReadOnlyDictionary<string, JsonElement> args, CancellationToken ct = default)
     {
         var request = new Dictionary<string, object> { ["action"] = action };
         foreach (var (k, v) in args) request[k] = v;
@@ -33,8 +33,8 @@ public class ScreenCaptureService
             if (!reply.GetProperty("ok").GetBoolean())
                 throw new InvalidOperationException(reply.GetProperty("error").GetString());
             var image = reply.GetProperty("image");
-            var data = image.GetProperty("data").GetString() ?? "";
-            return $"{reply.GetProperty("text").GetString()}\n{image.GetProperty("mime").GetString()} base64 ({data.Length} chars):\n{data}";
+            return new ToolResult(reply.GetProperty("text").GetString(), Image: new ToolImage(
+                Convert.FromBase64String(image.GetProperty("data").GetString() ?? ""), image.GetProperty("mime").GetString()!));
         }
         finally
         {

@@ -4,7 +4,7 @@ namespace ValneTia.Services.Testing.Tests;
 
 /// <summary>
 /// Exercises the MCP <c>screen_capture_window</c> tool path: the input helper captures the
-/// foreground window as PNG and the image must decode from base64 with a PNG signature.
+/// foreground window as PNG and the image must carry a PNG signature.
 /// </summary>
 public sealed class ScreenCaptureTest : ITest
 {
@@ -20,12 +20,10 @@ public sealed class ScreenCaptureTest : ITest
 
         ctx.Progress.Report(new TestEvent("step", "capture foreground window", Step: "capture", StepStatus: "running"));
         var args = new Dictionary<string, JsonElement> { ["format"] = JsonSerializer.SerializeToElement("png") };
-        var text = await screen.CaptureAsync("screen_capture_window", args, ctx.Ct);
+        var result = await screen.CaptureAsync("screen_capture_window", args, ctx.Ct);
 
-        // "<description>\nimage/png base64 (N chars):\n<data>"
-        var lines = text.Split('\n');
-        ctx.Progress.Report(new TestEvent("metric", lines[0], Data: new { b64_chars = lines[^1].Length }));
-        var png = Convert.FromBase64String(lines[^1]);
+        var png = result.Image!.Data;
+        ctx.Progress.Report(new TestEvent("metric", result.Text ?? "", Data: new { bytes = png.Length }));
         if (png.Length < 8 || png[0] != 0x89 || png[1] != (byte)'P' || png[2] != (byte)'N' || png[3] != (byte)'G')
             throw new InvalidOperationException($"the capture is not a PNG ({png.Length} bytes)");
 
