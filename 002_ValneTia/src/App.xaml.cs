@@ -44,7 +44,8 @@ public partial class App : Application
             MeshController.Instance = new MeshController(config, new MeshTunnel());
             LogService.Info($"[startup] ValneTia {UpdateService.CurrentVersion} ({UpdateService.Channel})");
 
-            if (!DisclaimerWindow.HasAccepted())
+            bool firstStart = !DisclaimerWindow.HasAccepted();
+            if (firstStart)
             {
                 var disclaimer = new DisclaimerWindow();
                 disclaimer.ShowDialog();
@@ -63,6 +64,7 @@ public partial class App : Application
                 });
                 return;
             }
+            AutoStartManager.RegisterAutoStart(firstStart);
             if (!IsGitBashInstalled())
             {
                 LogService.Warn("[startup] Git Bash not found");

@@ -88,6 +88,16 @@ public class InstallerTests
     }
 
     [Fact]
+    public void UpdateSwap_StopsAndStartsTheServiceAroundTheUnpack_OnlyWhenInstalled()
+    {
+        var script = UpdateService.SwapScript(7, @"C:\T\u.zip", @"C:\P", @"C:\P\ValneTia.exe", serviceInstalled: true);
+        int stop = script.IndexOf("Stop-Service -Name ValneTiaService"), unpack = script.IndexOf("Expand-Archive"),
+            start = script.IndexOf("Start-Service -Name ValneTiaService");
+        Assert.True(0 < stop && stop < unpack && unpack < start, script);
+        Assert.DoesNotContain("-Service", UpdateService.SwapScript(7, @"C:\T\u.zip", @"C:\P", @"C:\P\ValneTia.exe", serviceInstalled: false));
+    }
+
+    [Fact]
     public async Task BrowserInstaller_InstallsFromTheTrack_RefusesABadHash_AndRepairRotatesTheToken()
     {
         using var s = new Server();

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using ValneTia.Views;
 
@@ -17,7 +18,8 @@ public static class ServiceInstallPrompt
     private const string RegistryValue = "ServiceInstallDeclined";
 
     /// <summary>Shows the dialog unless the service is installed or the offer was declined; on
-    /// Install runs an elevated <c>ValneTia.exe --install-service --start</c>.</summary>
+    /// Install runs an elevated <c>ValneTia.exe --install-service --start</c> and, once it has
+    /// succeeded, hands the new service the credentials.</summary>
     public static async Task ShowIfNeededAsync(Window? owner = null)
     {
         if (IsDeclined()) return;
@@ -34,17 +36,36 @@ public static class ServiceInstallPrompt
         }
         try
         {
-            Process.Start(new ProcessStartInfo
+            _ = PushCredentialsAfterInstallAsync(Process.Start(new ProcessStartInfo
             {
                 FileName = Path.Combine(AppContext.BaseDirectory, "ValneTia.exe"),
                 Arguments = "--install-service --start",
                 UseShellExecute = true,
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden
-            });
+            }));
         }
         // A declined UAC prompt is not a declined offer: it is made again at the next start.
         catch (Win32Exception) { }
+    }
+
+    /// <summary>Once the elevated install has ended with success, a logged-in program hands its
+    /// credentials to the new service, as applying a key does. The service may still be starting,
+    /// so the hand-over is tried for up to ten seconds.</summary>
+    internal static async Task PushCredentialsAfterInstallAsync(Process? install)
+    {
+        if (install == null) return;
+        using (install)
+        {
+            await install.WaitForExitAsync();
+            if (install.ExitCode != 0) return;
+        }
+        var config = App.Services.GetRequiredService<ConfigService>();
+        for (int i = 0; i < 10 && config.IsLoggedIn; i++)
+        {
+            if (await ServiceIpcClient.PushCredentialsAsync(config.DeviceId, config.AccessKey, config.ServerUrl, config.Model)) return;
+            await Task.Delay(1000);
+        }
     }
 
     public static void ClearDeclinedFlag()

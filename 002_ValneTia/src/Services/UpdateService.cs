@@ -125,23 +125,22 @@ public sealed class UpdateService
     }
 
     /// <summary>
-    /// Schedules the swap: once this process has exited, the zip is unpacked over the program folder
-    /// and the program started again. Returns false when the swap could not be started.
+    /// Schedules the swap: once this process has exited, an elevated PowerShell (one UAC prompt)
+    /// unpacks the zip over the program folder and starts the program again. Returns false when
+    /// the swap could not be started, also when the UAC prompt is refused.
     /// </summary>
     public bool InstallUpdate(string zipPath)
     {
-        static string Q(string s) => "'" + s.Replace("'", "''") + "'";
         try
         {
             var dir = AppContext.BaseDirectory.TrimEnd('\\');
             var exe = Environment.ProcessPath ?? Path.Combine(dir, "ValneTia.exe");
-            var script = $"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; " +
-                         $"Expand-Archive -LiteralPath {Q(zipPath)} -DestinationPath {Q(dir)} -Force; " +
-                         $"Remove-Item -LiteralPath {Q(zipPath)}; Start-Process -FilePath {Q(exe)}";
+            var script = SwapScript(Environment.ProcessId, zipPath, dir, exe, ServiceInstaller.Query().Installed);
             Process.Start(new ProcessStartInfo("powershell.exe", $"-NoProfile -WindowStyle Hidden -Command \"{script}\"")
             {
-                UseShellExecute = false,
-                CreateNoWindow = true,
+                UseShellExecute = true,
+                Verb = "runas",
+                WindowStyle = ProcessWindowStyle.Hidden,
             });
             LogService.Info($"[update] swap scheduled from {zipPath}");
             return true;
@@ -151,5 +150,20 @@ public sealed class UpdateService
             LogService.Warn($"[update] swap could not be scheduled: {ex.Message}");
             return false;
         }
+    }
+
+    /// <summary>
+    /// The swap's PowerShell: waits for process <paramref name="pid"/>, stops the installed service
+    /// (it keeps ValneTia.Service.exe in the folder locked) around the unpack, and starts
+    /// <paramref name="exe"/> through Explorer so that it does not run elevated.
+    /// </summary>
+    internal static string SwapScript(int pid, string zipPath, string dir, string exe, bool serviceInstalled)
+    {
+        static string Q(string s) => "'" + s.Replace("'", "''") + "'";
+        return $"Wait-Process -Id {pid} -ErrorAction SilentlyContinue; " +
+               (serviceInstalled ? $"Stop-Service -Name {ServiceInstaller.ServiceName} -Force; " : "") +
+               $"Expand-Archive -LiteralPath {Q(zipPath)} -DestinationPath {Q(dir)} -Force; " +
+               (serviceInstalled ? $"Start-Service -Name {ServiceInstaller.ServiceName}; " : "") +
+               $"Remove-Item -LiteralPath {Q(zipPath)}; Start-Process -FilePath explorer.exe -ArgumentList ([char]34 + {Q(exe)} + [char]34)";
     }
 }

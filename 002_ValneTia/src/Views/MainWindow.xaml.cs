@@ -50,7 +50,6 @@ public partial class MainWindow : Window
         menu.Items.Add("Logs", null, (_, _) => LogViewerWindow.ShowOrFocus());
         menu.Items.Add("Check for updates", null, async (_, _) => await CheckForUpdatesAsync(manual: true));
         menu.Items.Add("ValneTia Browser…", null, async (_, _) => await ShowBrowserInstallAsync(App.Services.GetRequiredService<BrowserInstaller>()));
-        menu.Items.Add("ValneTia Browser (Brave)…", null, async (_, _) => await ShowBrowserInstallAsync(App.Services.GetRequiredService<BraveBrowserInstaller>()));
         menu.Items.Add("ValneTia Figma…", null, async (_, _) => await OpenFigmaAsync());
         menu.Items.Add(new WinForms.ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => ExitApp());

@@ -106,7 +106,7 @@ public partial class SettingsPopup : Window
         {
             // The runas verb asks for elevation; declining the UAC prompt throws Win32Exception,
             // which is ignored, and no status refresh is scheduled.
-            Process.Start(new ProcessStartInfo
+            var install = Process.Start(new ProcessStartInfo
             {
                 FileName = exe,
                 Arguments = "--install-service --start",
@@ -114,8 +114,8 @@ public partial class SettingsPopup : Window
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden
             });
-            // Re-poll status after the elevated subprocess has had a few seconds
-            _ = Task.Run(async () => { await Task.Delay(3000); await RefreshServiceStatusAsync(); });
+            // Re-poll status once the elevated subprocess has ended and the credentials are handed over
+            _ = Task.Run(async () => { await ServiceInstallPrompt.PushCredentialsAfterInstallAsync(install); await RefreshServiceStatusAsync(); });
         }
         catch (Win32Exception) { }
     }
@@ -181,7 +181,7 @@ public partial class SettingsPopup : Window
         }
     }
 
-    private static bool IsAutostartEnabled()
+    internal static bool IsAutostartEnabled()
     {
         using var key = Registry.CurrentUser.OpenSubKey(AutostartRegPath, writable: false);
         // Only the value's presence counts; a value pointing to a different path still reads as
@@ -189,7 +189,7 @@ public partial class SettingsPopup : Window
         return key?.GetValue(AutostartValueName) is not null;
     }
 
-    private static void SetAutostart(bool enable)
+    internal static void SetAutostart(bool enable)
     {
         using var key = Registry.CurrentUser.OpenSubKey(AutostartRegPath, writable: true)
                       ?? Registry.CurrentUser.CreateSubKey(AutostartRegPath);
