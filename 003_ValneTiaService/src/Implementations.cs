@@ -87,13 +87,14 @@ internal sealed class ServiceConfig
         File.WriteAllText(tmp, json);
         try
         {
-            // If the move fails, the failure is only logged; the previous config.json stays in
-            // place and the new contents remain in the .tmp file.
+            // If the move fails, the failure is logged and thrown to the caller; the previous
+            // config.json stays in place and the new contents remain in the .tmp file.
             File.Move(tmp, Path_, overwrite: true);
         }
         catch (Exception ex)
         {
             ServiceLog.Warn($"ServiceConfig.Save move: {ex.Message}");
+            throw;
         }
     }
 

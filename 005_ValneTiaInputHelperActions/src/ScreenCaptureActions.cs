@@ -180,7 +180,7 @@ internal static class ScreenCaptureActions
             return (Convert.ToBase64String(ms.ToArray()), "image/png");
         }
         var jpegCodec = ImageCodecInfo.GetImageEncoders().First(e => e.MimeType == "image/jpeg");
-        var encParams = new EncoderParameters(1);
+        using var encParams = new EncoderParameters(1);
         // Quality is clamped to 10..100, so 5 becomes 10 and 150 becomes 100. PNG ignores quality
         // entirely.
         encParams.Param[0] = new(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 10, 100));

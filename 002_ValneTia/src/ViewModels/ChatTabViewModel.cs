@@ -97,6 +97,7 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
     // Subscribed once when the first chat tab touches RefreshMicEnabled — so a microphone
     // connected while the app is running gets enabled/disabled live.
     private bool _audioDevicesWired;
+    private Action? _devicesChangedHandler;
 
     /// <summary>
     /// Adds a batch of dropped/picked paths to the attachment list in one pass. Filters duplicates
@@ -595,6 +596,7 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
         _stopRequested = false;
         var input = _engineInput = new EngineInput();
         PushHeldIntoEngine();
+        CancellationTokenSource? timeoutCts = null;
 
         try
         {
@@ -603,7 +605,7 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
             // 130s safety timeout so a slow first-run (npx spin-up) doesn't get cut early.
             // Multi-MCP + agent turns regularly need 60–120s on the first call; subsequent
             // cached-warm calls are ~5s.
-            var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
             _ = Task.Delay(130_000, timeoutCts.Token).ContinueWith(t =>
             {
                 if (!t.IsCanceled && !receivedResponse)
@@ -746,6 +748,8 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
         }
         finally
         {
+            // The timer is stopped on every way out, so it never cancels a later turn's _cts.
+            timeoutCts?.Cancel();
             IsBusy = false;
             _cts?.Dispose();
             _cts = null;
@@ -982,7 +986,7 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
         if (!_audioDevicesWired)
         {
             _audioDevicesWired = true;
-            AudioDevices.Instance.DevicesChanged += () =>
+            AudioDevices.Instance.DevicesChanged += _devicesChangedHandler = () =>
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(
                     System.Windows.Threading.DispatcherPriority.Background, RefreshMicEnabled);
         }
@@ -1067,8 +1071,18 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
         _voiceClient.ControlMessageReceived += OnVoiceControlMessage;
         _voiceClient.Disconnected          += OnVoiceDisconnected;
 
-        await _voiceClient.ConnectAsync();
-        _voiceClient.StartAudio();
+        try
+        {
+            await _voiceClient.ConnectAsync();
+            _voiceClient.StartAudio();
+        }
+        catch
+        {
+            // A failed start leaves no client behind, so a later start tries again.
+            try { _voiceClient?.Dispose(); } catch { }
+            _voiceClient = null;
+            throw;
+        }
         IsVoiceActive = true;
         UpdateOverlay(active: true, mode: "listening", statusText: "Listening…");
         AddSystemMessage("🎤 Voice session started (test).");
@@ -1610,7 +1624,8 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Closing the tab: make sure a running agent process is unwinding and its channel closed,
-    /// so nothing queued gets re-launched afterwards.
+    /// so nothing queued gets re-launched afterwards; the device watch and the voice session end
+    /// with it.
     /// </summary>
     public void Dispose()
     {
@@ -1624,5 +1639,8 @@ public partial class ChatTabViewModel : ObservableObject, IDisposable
         _cts = null;
         _streamingText.Clear();
         _isStreaming = false;
+        if (_devicesChangedHandler != null) AudioDevices.Instance.DevicesChanged -= _devicesChangedHandler;
+        try { _voiceClient?.Dispose(); } catch { }
+        _voiceClient = null;
     }
 }

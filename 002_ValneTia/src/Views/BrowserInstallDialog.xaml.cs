@@ -194,6 +194,9 @@ public partial class BrowserInstallDialog : Window
             ProgressBar.Value = 100;
             // Holds the "Done" state briefly so it can be seen before the window closes.
             await Task.Delay(1500);
+            // Cancel or Escape may have closed the window during the pause; a closed window
+            // takes no DialogResult.
+            if (!IsVisible) return;
             // Setting DialogResult on a window shown with ShowDialog also ends the modal loop.
             DialogResult = true;
             Close();

@@ -148,6 +148,9 @@ public partial class FigmaInstallDialog : Window
             DetailText.Text = _release is not null ? "v" + _release.Version + " installed." : "";
             ProgressBar.Value = 100;
             await System.Threading.Tasks.Task.Delay(1500);
+            // Escape or Cancel may have closed the window during the delay; a closed window
+            // takes no DialogResult.
+            if (!IsVisible) return;
             DialogResult = true;
             Close();
         }

@@ -67,7 +67,8 @@ namespace ValneTia.Views
                     return;
                 }
 
-                var root = JsonDocument.Parse(txt).RootElement;
+                using var doc = JsonDocument.Parse(txt);
+                var root = doc.RootElement;
                 // A missing or non-string address means deposits are off; the address box is
                 // hidden and nothing else is filled.
                 if (!root.TryGetProperty("address", out var addrEl) ||
@@ -159,9 +160,9 @@ namespace ValneTia.Views
         private void Copy_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(_address)) return;
-            // Clipboard access can fail when another process holds it; the confirmation is shown
-            // regardless.
-            try { System.Windows.Clipboard.SetText(_address); } catch { }
+            // Clipboard access can fail when another process holds it; then no confirmation is
+            // shown.
+            try { System.Windows.Clipboard.SetText(_address); } catch { return; }
             DetailsText.Text = Loc("pcoin.copied", "Address copied.") + "\n" + _details;
         }
 

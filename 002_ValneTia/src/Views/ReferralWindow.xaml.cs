@@ -42,7 +42,7 @@ public partial class ReferralWindow : Window
         try
         {
             var raw = await HttpClientHelper.GetJsonAsync($"{Base}/app/referral?key={_config.AccessKey}", _config.AccessKey, 10);
-            var doc = JsonDocument.Parse(raw);
+            using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;
 
             // Only a literal JSON true counts as running. A missing field or false shows the
@@ -87,10 +87,10 @@ public partial class ReferralWindow : Window
                   "Withdrawals are sent by hand, so they are not instant.";
 
             // The action row shows only for a positive balance. The amount is prefilled with the
-            // whole balance, to at most four decimals, in invariant form (12.34567 becomes
-            // "12.3457").
+            // whole balance, cut down to at most four decimals so it never exceeds the balance, in
+            // invariant form (12.34567 becomes "12.3456").
             ActionRow.Visibility = _balancePcn > 0 ? Visibility.Visible : Visibility.Collapsed;
-            if (_balancePcn > 0) AmountBox.Text = _balancePcn.ToString("0.####", CultureInfo.InvariantCulture);
+            if (_balancePcn > 0) AmountBox.Text = Math.Round(_balancePcn, 4, MidpointRounding.ToZero).ToString("0.####", CultureInfo.InvariantCulture);
         }
         catch (Exception ex)
         {
@@ -174,7 +174,7 @@ public partial class ReferralWindow : Window
         try
         {
             var raw = await HttpClientHelper.PostJsonAsync($"{Base}{path}?key={_config.AccessKey}", body, _config.AccessKey, 20);
-            var doc = JsonDocument.Parse(raw);
+            using var doc = JsonDocument.Parse(raw);
             // Any "error" property counts as failure. Known codes get a plain message, and
             // anything else is shown with its raw code.
             if (doc.RootElement.TryGetProperty("error", out var err))

@@ -117,9 +117,8 @@ public partial class SessionBrowserPopup : Window
                     RenamedSessions[sessionId] = newTitle;
                 }
                 SessionList.ItemsSource = null;
-                // Rebinding to the full list drops any active search filter while the search text
-                // stays in the box.
-                SessionList.ItemsSource = _allRows;
+                // Rebinding through the search handler keeps the active search filter.
+                SearchBox_TextChanged(SearchBox, null!);
             }
         };
 
@@ -132,7 +131,7 @@ public partial class SessionBrowserPopup : Window
                 RenamedSessions[sessionId] = newTitle;
             }
             SessionList.ItemsSource = null;
-            SessionList.ItemsSource = _allRows;
+            SearchBox_TextChanged(SearchBox, null!);
         };
 
         // Insert the rename panel above the session list

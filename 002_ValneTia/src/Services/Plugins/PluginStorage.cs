@@ -74,10 +74,11 @@ namespace ValneTia.Services.Plugins
 
                 return map;
             }
-            catch
+            catch (JsonException)
             {
-                // A missing, blank, non-object or unreadable file all read as an empty store, so
-                // the next Set or Delete overwrites it with only the new contents.
+                // A missing, blank, non-object or malformed file all read as an empty store, so
+                // the next Set or Delete overwrites it with only the new contents. A file that
+                // can't be read (locked, no access) throws instead, so its keys are not lost.
                 return new Dictionary<string, JsonElement>();
             }
         }

@@ -136,12 +136,12 @@ namespace ValneTia.Services.Voice
         {
             bool more;
             // Checked and dequeued under separate locks; SpeakNext re-checks the count, so a
-            // StopAll in between just ends with speaking false.
-            lock (_lock) more = _queue.Count > 0;
+            // StopAll in between just ends with speaking false. An empty queue clears the flag
+            // under the same lock, so a sentence enqueued right after it starts playback itself.
+            lock (_lock) { more = _queue.Count > 0; if (!more) _speaking = false; }
             if (more) SpeakNext();
             else
             {
-                lock (_lock) _speaking = false;
                 // Idle is reported only when the queue is empty, so a run of sentences yields one
                 // idle at the end, not one per sentence.
                 try { _onStateChanged("idle"); } catch { /* UI side */ }

@@ -252,7 +252,7 @@ public sealed class VoiceClient : IDisposable
 
     // Inject pre-recorded mic PCM (24 kHz s16le mono) into the outbound side as if it
     // were coming from the local mic. Used by ValneTia.HeadlessVoiceTest to exercise
-    // a real human recording end-to-end. Frames of 4800 bytes are queued every 50 ms.
+    // a real human recording end-to-end. Frames of 4800 bytes are queued every 100 ms.
     //
     // ALSO feeds the same bytes into the local _monitorBuffer (if MonitorMicLocally
     // is enabled) so the audio monitor speaker plays an echo of what's being sent.
@@ -260,7 +260,7 @@ public sealed class VoiceClient : IDisposable
     {
         if (pcm is null || pcm.Length == 0) return;
         // 24000 samples/s × 2 bytes / 10 = 4800 bytes, which is 100 ms of audio. Each frame is
-        // queued 50 ms after the previous one.
+        // queued 100 ms after the previous one, in real time.
         const int chunkBytes = SampleRate * 2 / 10; // 100ms @ 16-bit mono @ 24 kHz = 4800 bytes
         int offset = 0;
         while (offset < pcm.Length)
@@ -278,7 +278,7 @@ public sealed class VoiceClient : IDisposable
             // Mirror into local monitor — operator hears their own / the recorded speech.
             try { _monitorBuffer?.AddSamples(frame, 0, frame.Length); } catch { }
             offset += n;
-            await Task.Delay(50, ct);
+            await Task.Delay(100, ct);
         }
     }
 

@@ -15,9 +15,9 @@ namespace ValneTia.Services.RemoteDesktop.WinTarget;
 public class WinH264Decoder : IDisposable
 {
     /// <summary>
-    /// This is bit 15 of AVCodecContext.flags.
+    /// This is bit 19 of AVCodecContext.flags.
     /// </summary>
-    private const int AV_CODEC_FLAG_LOW_DELAY = 32768;
+    private const int AV_CODEC_FLAG_LOW_DELAY = 1 << 19;
 
     private unsafe AVCodecContext* _codecCtx;
     private unsafe AVFrame* _frame;
@@ -26,6 +26,8 @@ public class WinH264Decoder : IDisposable
     private readonly int _width, _height;
     private volatile bool _initialized;
     private volatile bool _disposed;
+    // Held while a frame is decoded and while Dispose frees the FFmpeg objects.
+    private readonly object _decodeLock = new();
 
     private int _frameCount;
     private byte[] _bgraBuffer;
@@ -142,8 +144,11 @@ public class WinH264Decoder : IDisposable
 
         try
         {
-            _nalBuffer.Write(data, offset, count);
-            DecodeCompleteNalUnits();
+            lock (_decodeLock)
+            {
+                _nalBuffer.Write(data, offset, count);
+                DecodeCompleteNalUnits();
+            }
         }
         catch (Exception ex)
         {
@@ -358,12 +363,12 @@ public class WinH264Decoder : IDisposable
     public unsafe void Dispose()
     {
         if (_disposed) return;
-        // The flags are cleared before anything is freed, so new calls return early.
+        // The flags are cleared before anything is freed, so new calls return early; the lock
+        // waits for a decode that is already running.
         _disposed = true;
         _initialized = false;
 
-        System.Threading.Thread.Sleep(50);
-
+        lock (_decodeLock)
         try
         {
             // The free functions take a pointer to the pointer and null it, so a local copy is

@@ -23,11 +23,13 @@ public sealed class AudioVolumeTest : ITest
 
         ctx.Progress.Report(new TestEvent("step", "snapshot current volume", Step: "save", StepStatus: "running"));
         var beforeText = await audio.GetVolumeAsync();
-        // ParsePercent returns -1 when no percentage is found; that -1 is later passed back as the
-        // restore value.
+        // ParsePercent returns -1 when no percentage is found; then the volume is left untouched,
+        // since it could not be restored.
         var beforePct = ParsePercent(beforeText);
         ctx.Progress.Report(new TestEvent("metric",
             $"saved volume: {beforePct}% (raw: {Trunc(beforeText, 80)})"));
+        if (beforePct < 0)
+            throw new InvalidOperationException($"get_volume gave no percentage to restore: {Trunc(beforeText, 80)}");
 
         try
         {
