@@ -24,6 +24,9 @@ public unsafe class AacStreamDecoder : IDisposable
     private readonly int _expectedChannels;
     private volatile bool _initialized;
     private volatile bool _disposed;
+    // Held by FeedData for all native work and by Dispose while it frees, so a call on another
+    // thread never uses the context, frame or packet after they are freed.
+    private readonly object _nativeLock = new();
     private int _frameCount;
 
     public AacStreamDecoder(int expectedChannels)
@@ -71,16 +74,19 @@ public unsafe class AacStreamDecoder : IDisposable
 
     public void FeedData(byte[] data, int offset, int count)
     {
-        if (!_initialized || _disposed) return;
+        lock (_nativeLock)
+        {
+            if (!_initialized || _disposed) return;
 
-        try
-        {
-            _adtsBuffer.Write(data, offset, count);
-            DecodeCompleteAdtsFrames();
-        }
-        catch (Exception ex)
-        {
-            RdLog.Error("[aac-decoder] FeedData error: " + ex.Message);
+            try
+            {
+                _adtsBuffer.Write(data, offset, count);
+                DecodeCompleteAdtsFrames();
+            }
+            catch (Exception ex)
+            {
+                RdLog.Error("[aac-decoder] FeedData error: " + ex.Message);
+            }
         }
     }
 
@@ -263,21 +269,23 @@ public unsafe class AacStreamDecoder : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        _disposed = true;
-        _initialized = false;
-        // The short pause gives a call already past the disposed check a chance to finish before
-        // native memory is freed.
-        System.Threading.Thread.Sleep(50);
+        // Waits for a FeedData call already decoding before native memory is freed; later calls
+        // see _disposed and return.
+        lock (_nativeLock)
+        {
+            _disposed = true;
+            _initialized = false;
 
-        try
-        {
-            if ((nint)_frame != 0) { var f = _frame; av_frame_free(&f); _frame = null; }
-            if ((nint)_packet != 0) { var p = _packet; av_packet_free(&p); _packet = null; }
-            if ((nint)_codecCtx != 0) { var c = _codecCtx; avcodec_free_context(&c); _codecCtx = null; }
-        }
-        catch (Exception ex)
-        {
-            RdLog.Error("[aac-decoder] Dispose error: " + ex.Message);
+            try
+            {
+                if ((nint)_frame != 0) { var f = _frame; av_frame_free(&f); _frame = null; }
+                if ((nint)_packet != 0) { var p = _packet; av_packet_free(&p); _packet = null; }
+                if ((nint)_codecCtx != 0) { var c = _codecCtx; avcodec_free_context(&c); _codecCtx = null; }
+            }
+            catch (Exception ex)
+            {
+                RdLog.Error("[aac-decoder] Dispose error: " + ex.Message);
+            }
         }
 
         RdLog.Info($"[aac-decoder] Disposed ({_frameCount} frames decoded)");

@@ -38,6 +38,9 @@ public unsafe class AacStreamEncoder : IDisposable
 
     private volatile bool _initialized;
     private volatile bool _disposed;
+    // Held by FeedPcm and Flush for all native work and by Dispose while it frees, so a call on
+    // another thread never uses the context, frame or packet after they are freed.
+    private readonly object _nativeLock = new();
 
     public AacStreamEncoder(int sampleRate, int channels, int bitrate)
     {
@@ -104,20 +107,23 @@ public unsafe class AacStreamEncoder : IDisposable
     /// </summary>
     public void FeedPcm(byte[] data, int offset, int count)
     {
-        if (!_initialized || _disposed || count <= 0) return;
-
-        for (int i = 0; i < count; i++)
-            _pcmBacklog.Add(data[offset + i]);
-
-        // e.g. 1024 samples × 2 channels × 2 bytes = 4096 bytes per encoded frame.
-        int neededBytes = _frameSize * _channels * 2;
-        while (_pcmBacklog.Count >= neededBytes)
+        lock (_nativeLock)
         {
-            if (_interleavedBuf == null || _interleavedBuf.Length != neededBytes)
-                _interleavedBuf = new byte[neededBytes];
-            _pcmBacklog.CopyTo(0, _interleavedBuf, 0, neededBytes);
-            _pcmBacklog.RemoveRange(0, neededBytes);
-            EncodeFrame(_interleavedBuf);
+            if (!_initialized || _disposed || count <= 0) return;
+
+            for (int i = 0; i < count; i++)
+                _pcmBacklog.Add(data[offset + i]);
+
+            // e.g. 1024 samples × 2 channels × 2 bytes = 4096 bytes per encoded frame.
+            int neededBytes = _frameSize * _channels * 2;
+            while (_pcmBacklog.Count >= neededBytes)
+            {
+                if (_interleavedBuf == null || _interleavedBuf.Length != neededBytes)
+                    _interleavedBuf = new byte[neededBytes];
+                _pcmBacklog.CopyTo(0, _interleavedBuf, 0, neededBytes);
+                _pcmBacklog.RemoveRange(0, neededBytes);
+                EncodeFrame(_interleavedBuf);
+            }
         }
     }
 
@@ -183,25 +189,28 @@ public unsafe class AacStreamEncoder : IDisposable
 
     public void Flush()
     {
-        if (!_initialized || _disposed) return;
-        try
+        lock (_nativeLock)
         {
-            // A null frame puts the encoder into draining mode so it returns its buffered packets.
-            avcodec_send_frame(_codecCtx, null);
-            while (true)
+            if (!_initialized || _disposed) return;
+            try
             {
-                av_packet_unref(_packet);
-                // P/Invoke returns negative on EAGAIN; loop until negative
-                if (avcodec_receive_packet(_codecCtx, _packet) < 0) break;
-                int payloadLen = _packet->size;
-                byte[] adts = new byte[payloadLen + 7];
-                var hdr = MakeAdtsHeader(payloadLen, _sampleRate, _channels);
-                Buffer.BlockCopy(hdr, 0, adts, 0, 7);
-                Marshal.Copy((nint)_packet->data, adts, 7, payloadLen);
-                AdtsFrameReady?.Invoke(adts);
+                // A null frame puts the encoder into draining mode so it returns its buffered packets.
+                avcodec_send_frame(_codecCtx, null);
+                while (true)
+                {
+                    av_packet_unref(_packet);
+                    // P/Invoke returns negative on EAGAIN; loop until negative
+                    if (avcodec_receive_packet(_codecCtx, _packet) < 0) break;
+                    int payloadLen = _packet->size;
+                    byte[] adts = new byte[payloadLen + 7];
+                    var hdr = MakeAdtsHeader(payloadLen, _sampleRate, _channels);
+                    Buffer.BlockCopy(hdr, 0, adts, 0, 7);
+                    Marshal.Copy((nint)_packet->data, adts, 7, payloadLen);
+                    AdtsFrameReady?.Invoke(adts);
+                }
             }
+            catch { }
         }
-        catch { }
     }
 
     private static byte[] MakeAdtsHeader(int payloadLen, int sampleRate, int channels)
@@ -240,20 +249,22 @@ public unsafe class AacStreamEncoder : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        _disposed = true;
-        _initialized = false;
-
-        Thread.Sleep(30);
-
-        try
+        // Waits for a FeedPcm or Flush already encoding; later calls see _disposed and return.
+        lock (_nativeLock)
         {
-            if ((nint)_frame != 0) { var f = _frame; av_frame_free(&f); _frame = null; }
-            if ((nint)_packet != 0) { var p = _packet; av_packet_free(&p); _packet = null; }
-            if ((nint)_codecCtx != 0) { var c = _codecCtx; avcodec_free_context(&c); _codecCtx = null; }
-        }
-        catch (Exception ex)
-        {
-            RdLog.Error("[aac-encoder] Dispose: " + ex.Message);
+            _disposed = true;
+            _initialized = false;
+
+            try
+            {
+                if ((nint)_frame != 0) { var f = _frame; av_frame_free(&f); _frame = null; }
+                if ((nint)_packet != 0) { var p = _packet; av_packet_free(&p); _packet = null; }
+                if ((nint)_codecCtx != 0) { var c = _codecCtx; avcodec_free_context(&c); _codecCtx = null; }
+            }
+            catch (Exception ex)
+            {
+                RdLog.Error("[aac-encoder] Dispose: " + ex.Message);
+            }
         }
     }
 
