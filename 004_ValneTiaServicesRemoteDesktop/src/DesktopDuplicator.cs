@@ -259,6 +259,10 @@ public sealed class DesktopDuplicator : IDisposable
         // timeout takes over.
         int acquireTimeout = o.Primed ? timeoutMs : Math.Max(timeoutMs, 150);
 
+        // A failed rebuild left this output without a duplication: try again, and keep reporting
+        // access lost until it succeeds.
+        if (o.Duplication == null) { ReinitOutput(o); return CaptureResult.AccessLost; }
+
         IDXGIResource resource = null;
         bool acquired = false;
         try
@@ -305,6 +309,15 @@ public sealed class DesktopDuplicator : IDisposable
                         var r = rects[i];
                         dirtyRects.Add(new DirtyRect(outOffX + r.Left, outOffY + r.Top, r.Right - r.Left, r.Bottom - r.Top));
                     }
+                    // Content moved by a drag or a scroll is reported as move rects, not dirty
+                    // rects, so each move's destination is reported dirty as well.
+                    var moves = new OutduplMoveRect[frameInfo.TotalMetadataBufferSize / 24u]; // OutduplMoveRect = 24 bytes
+                    o.Duplication.GetFrameMoveRects((uint)(moves.Length * 24), moves, out uint moveBytesFilled);
+                    for (int i = 0; i < (int)(moveBytesFilled / 24u); i++)
+                    {
+                        var r = moves[i].DestinationRect;
+                        dirtyRects.Add(new DirtyRect(outOffX + r.Left, outOffY + r.Top, r.Right - r.Left, r.Bottom - r.Top));
+                    }
                 }
                 catch
                 {
@@ -347,7 +360,9 @@ public sealed class DesktopDuplicator : IDisposable
             // addressed by pitch.
             int srcPitch = (int)mapped.RowPitch;
             int dstStride = _width * 4;
-            int rowBytes = o.Width * 4;
+            // After a mode change the staging size can differ from the fixed footprint, so only
+            // the part both cover is copied.
+            int rowBytes = Math.Min(o.Width, o.SrcWidth) * 4;
             // offX is in bytes and offY in rows.
             int offX = (o.Left - _originX) * 4;
             int offY = o.Top - _originY;
@@ -359,7 +374,7 @@ public sealed class DesktopDuplicator : IDisposable
                 if (!rotated)
                 {
                     // No rotation: straight per-row copy.
-                    for (int row = 0; row < o.Height; row++)
+                    for (int row = 0; row < Math.Min(o.Height, o.SrcHeight); row++)
                         Buffer.MemoryCopy(src + row * srcPitch, dst + (offY + row) * dstStride + offX, rowBytes, rowBytes);
                 }
                 else
@@ -419,26 +434,29 @@ public sealed class DesktopDuplicator : IDisposable
     /// Best-effort recovery of a single output's duplication after ACCESS_LOST (e.g. resolution change):
     /// drop the old duplication, re-enumerate that output on its own adapter, re-create
     /// the IDXGIOutputDuplication on the existing Device, and resize that output's Staging texture if its source
-    /// dimensions changed. If any step fails, that output simply stops updating (its region
-    /// keeps its last content) — the overall CaptureFrame still returns the composite, so a
-    /// single monitor can't take the streaming loop down.
+    /// dimensions changed. If the duplication cannot be re-created, that output is left without
+    /// one: it stops updating (its region keeps its last content) and each later poll reports
+    /// access lost and tries the rebuild again — the overall CaptureFrame still returns the
+    /// composite while another monitor works, so a single monitor can't take the streaming loop down.
     /// </summary>
     unsafe private void ReinitOutput(OutputCapture o)
     {
         // The old duplication is released before the same output is duplicated again.
         try { o.Duplication?.Dispose(); } catch { }
+        o.Duplication = null;
+        IDXGIAdapter adapter = null;
+        IDXGIOutput newOut = null;
         try
         {
             // A fresh factory is used so that adapter and output are enumerated again after the
             // mode change.
             using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
-            if (factory.EnumAdapters(o.AdapterIdx, out var adapter).Success && adapter != null)
+            if (factory.EnumAdapters(o.AdapterIdx, out adapter).Success && adapter != null)
             {
-                if (adapter.EnumOutputs(o.OutputIdx, out var newOut).Success && newOut != null)
+                if (adapter.EnumOutputs(o.OutputIdx, out newOut).Success && newOut != null)
                 {
                     using (var output1 = newOut.QueryInterface<IDXGIOutput1>())
                         o.Duplication = output1.DuplicateOutput(o.Device);
-                    newOut.Dispose();
 
                     o.Primed = false;   // re-prime so the new duplication's first acquire uses the longer timeout
                     // Re-read rotation (mode switches — e.g. a game's fullscreen-exclusive
@@ -454,8 +472,11 @@ public sealed class DesktopDuplicator : IDisposable
                     }
                     bool swap = newRot == ModeRotation.Rotate90 || newRot == ModeRotation.Rotate270;
                     // The footprint Width/Height stays fixed, so the composite size never changes
-                    // here. A mode that alters the desktop rect needs Reinit.
-                    int srcW = swap ? o.Height : o.Width, srcH = swap ? o.Width : o.Height;
+                    // here; the staging texture takes the new desktop rect's size, as in Init, and
+                    // the copy into the composite keeps to the part both cover. Resizing the
+                    // composite after a mode that alters the desktop rect needs Reinit.
+                    var rc = newOut.Description.DesktopCoordinates;
+                    int srcW = swap ? rc.Bottom - rc.Top : rc.Right - rc.Left, srcH = swap ? rc.Right - rc.Left : rc.Bottom - rc.Top;
                     // The existing staging texture is reused when the source size is unchanged.
                     if (srcW != o.SrcWidth || srcH != o.SrcHeight)
                     {
@@ -473,12 +494,17 @@ public sealed class DesktopDuplicator : IDisposable
                         o.SrcWidth = srcW; o.SrcHeight = srcH;
                     }
                 }
-                adapter.Dispose();
             }
         }
         catch (Exception ex)
         {
             RdLog.Warn($"[dxgi] ReinitOutput adapter#{o.AdapterIdx}/{o.OutputIdx} failed: {ex.Message}");
+        }
+        finally
+        {
+            // Released here, so a DuplicateOutput or later step that throws does not leak them.
+            newOut?.Dispose();
+            adapter?.Dispose();
         }
     }
 
