@@ -62,6 +62,7 @@ public sealed class MfH264Encoder : IDisposable
     private static readonly Guid CODECAPI_AVEncCommonQualityVsSpeed    = new("98332df8-03cd-476b-89fa-3f9e442dec9f");
     private static readonly Guid CODECAPI_AVEncCommonRealTime          = new("143a0ff6-a131-43da-b81e-98fbb8ec378e");
     private static readonly Guid CODECAPI_AVEncNumWorkerThreads        = new("b0c8bf60-16f7-4951-a30b-1db16092c3d9");
+    private static readonly Guid CODECAPI_AVEncVideoForceKeyFrame      = new("398c1b98-8353-475a-9ef2-8f265d260345");
 
     // Minimal ICodecAPI definition — Vortice.MediaFoundation doesn't expose this interface
     // helper, so we declare the leading methods of its vtable ourselves.
@@ -203,9 +204,10 @@ public sealed class MfH264Encoder : IDisposable
     {
         if (_encoder == null) return;
 
-        // Query ICodecAPI via COM IUnknown vtable. _encoder is an IMFTransform wrapper
-        // over the same raw IUnknown pointer; we cast through the COM-visible interface.
-        nint pUnknown = Marshal.GetIUnknownForObject(_encoder);
+        // Query ICodecAPI on the native encoder. _encoder is a managed wrapper, not a COM object,
+        // so its NativePointer is queried (with a reference held for the query), not the wrapper.
+        nint pUnknown = _encoder.NativePointer;
+        Marshal.AddRef(pUnknown);
         nint pCodecAPI = nint.Zero;
         int hr;
         try
@@ -516,21 +518,33 @@ public sealed class MfH264Encoder : IDisposable
             _sampleTime += _frameDuration;
 
             _framesSinceKeyframe++;
-            // With _forceKeyframeEvery set to fps, this attribute is set on every fps-th frame. At
+            // With _forceKeyframeEvery set to fps, a keyframe is requested on every fps-th frame. At
             // 30 fps that means frames 30, 60 and so on, which is one per second of stream time.
+            // The request goes through ICodecAPI and applies to the next ProcessInput; an attribute
+            // on the input sample does not ask the encoder for one.
             if (_framesSinceKeyframe >= _forceKeyframeEvery)
             {
-                var iFrameKey = new Guid("9cdf01d8-a0f0-43ba-b077-eaa06cbd728a");
-                ((IMFAttributes)sample).Set(iFrameKey, 1u);
+                Guid iidCodec = IID_ICodecAPI;
+                if (Marshal.QueryInterface(_encoder.NativePointer, ref iidCodec, out nint pCodecAPI) >= 0 && pCodecAPI != nint.Zero)
+                {
+                    var codec = (ICodecAPI)Marshal.GetObjectForIUnknown(pCodecAPI);
+                    var forceKey = CODECAPI_AVEncVideoForceKeyFrame;
+                    object v = 1u;   // VT_UI4
+                    codec.SetValue(ref forceKey, ref v);
+                    Marshal.ReleaseComObject(codec);
+                    Marshal.Release(pCodecAPI);
+                }
                 _framesSinceKeyframe = 0;
             }
 
-            _encoder.ProcessInput(0, sample, 0);
-
-            // The sample and buffer are released right after ProcessInput. The encoder holds its
-            // own references if it needs the data later.
-            mediaBuffer.Dispose();
-            sample.Dispose();
+            // The sample and buffer are released right after ProcessInput, also when it throws.
+            // The encoder holds its own references if it needs the data later.
+            try { _encoder.ProcessInput(0, sample, 0); }
+            finally
+            {
+                mediaBuffer.Dispose();
+                sample.Dispose();
+            }
 
             return DrainOutput();
         }
@@ -597,6 +611,8 @@ public sealed class MfH264Encoder : IDisposable
                 ms.Write(nalData, 0, nalData.Length);
 
                 contiguous.Dispose();
+                // A sample the transform allocated itself belongs to the caller once returned.
+                if (outSample == null) output.Sample.Dispose();
             }
 
             outBuffer?.Dispose();
