@@ -49,10 +49,6 @@ public partial class RemoteTestWindow : Window
     // Admin stat pushes go to the admin host.
     private static readonly System.Net.Http.HttpClient _statHttp = ValneTia.Domain.Net.AiHttpClientFactory.Create();
 
-    // Session currently running in RunOneComboAsync; read by the admin
-    // stat-pusher for its periodic snapshots.
-    internal RdTestSession? _activeAdminSession;
-
     /// <summary>
     /// Start an admin-driven test run — called by the MainWindow SignalR
     /// dispatcher when an incoming `rd_test_start` addressed to this viewer
@@ -76,7 +72,7 @@ public partial class RemoteTestWindow : Window
     {
         // A repeated dispatch for a runId that is already registered is dropped here. The runId is
         // only registered later, inside the dispatcher callback, so this check sees only runs
-        // whose callback has already executed.
+        // whose callback has already executed; the callback checks again before it starts a run.
         if (_adminRuns.ContainsKey(runId))
         {
             // Duplicate dispatch for the same runId — server-side retry.
@@ -89,6 +85,8 @@ public partial class RemoteTestWindow : Window
         {
             try
             {
+                // A retry dispatched before the first callback ran passed the check above.
+                if (_adminRuns.ContainsKey(runId)) return;
                 // Reuse the open window if there is one; otherwise create it.
                 var win = _liveWindow;
                 // A window that has been created but not yet loaded, or one that has already
@@ -246,8 +244,11 @@ public partial class RemoteTestWindow : Window
 
         // Background stat-pusher: every 2 s, exits when our cts cancels.
         var statCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // This run's session, set while RunOneComboAsync runs it; each run has its own holder, so
+        // overlapping runs in the same window never read each other's session.
+        var activeAdminSession = new StrongBox<RdTestSession?>();
         // The stat pusher runs on the thread pool and only reads the session through
-        // _activeAdminSession. Its first post comes about 2 s after the run starts.
+        // activeAdminSession. Its first post comes about 2 s after the run starts.
         _ = Task.Run(async () =>
         {
             var sessT0 = DateTime.UtcNow;
@@ -257,8 +258,8 @@ public partial class RemoteTestWindow : Window
                 // task.
                 try { await Task.Delay(2000, statCts.Token); } catch (OperationCanceledException) { break; }
                 if (statCts.IsCancellationRequested) break;
-                var snap = _activeAdminSession?.Snapshot();
-                // Ticks before the session has connected, or after the field has been cleared,
+                var snap = activeAdminSession.Value?.Snapshot();
+                // Ticks before the session has connected, or after the holder has been cleared,
                 // post nothing at all.
                 if (snap is null) continue;
                 await PostStatAsync(postUrl, postToken, runId, snap, (DateTime.UtcNow - sessT0).TotalSeconds, status: "running");
@@ -273,7 +274,7 @@ public partial class RemoteTestWindow : Window
         {
             // RunOneComboAsync gets the caller's token, not statCts, so StopAdminDriven cancels
             // the session itself. statCts only ends the pusher.
-            outcome = await RunOneComboAsync(tagAdmin, target, protocol, kind.Value, durationS, ct);
+            outcome = await RunOneComboAsync(tagAdmin, target, protocol, kind.Value, durationS, ct, activeAdminSession);
             resultRow.Apply(outcome);
         }
         catch (OperationCanceledException)
@@ -295,9 +296,9 @@ public partial class RemoteTestWindow : Window
             // land after this point.
             statCts.Cancel();
             _adminRuns.TryRemove(runId, out _);
-            // The field is cleared here as well as in RunOneComboAsync, so that it is reset even
+            // The holder is cleared here as well as in RunOneComboAsync, so that it is reset even
             // when the session never started.
-            _activeAdminSession = null;
+            activeAdminSession.Value = null;
         }
 
         // Final post with authoritative verdict + the outcome's metrics.
@@ -772,7 +773,8 @@ public partial class RemoteTestWindow : Window
     /// by user" from "target failed".
     /// </summary>
     private async Task<ComboOutcome> RunOneComboAsync(
-        string tag, DevicePick target, string proto, TargetKind kind, int durationS, CancellationToken ct)
+        string tag, DevicePick target, string proto, TargetKind kind, int durationS, CancellationToken ct,
+        StrongBox<RdTestSession?>? adminSession = null)
     {
         // Pull the target's MeshIp from MeshController if we're meshed with
         // them: when available we hand the test session the peer's mesh-IP
@@ -826,8 +828,9 @@ public partial class RemoteTestWindow : Window
             directBaseUrl,
             ct);
         LogService.Info($"{tag} session connected={session.Connected} direct_mesh_used={session.DirectMeshUsed}");
-        // This publishes the session to the admin stat pusher, which reads it from another thread.
-        _activeAdminSession = session; // expose for admin stat-pusher
+        // This publishes the session to the admin run's stat pusher, which reads it from another
+        // thread.
+        if (adminSession is not null) adminSession.Value = session; // expose for admin stat-pusher
 
         // Render frames into the preview box as they arrive. FrameReady may
         // fire off the UI thread, so marshal into the UI dispatcher before
@@ -945,12 +948,11 @@ public partial class RemoteTestWindow : Window
             // The handler is detached before the session is disposed, so no late frame is painted
             // into the next combo's preview.
             session.FrameReady -= OnFrame;
-            // Clear the activeAdminSession pointer — but ONLY if it's still
-            // pointing at us, so a newer session installed by an overlapping
-            // run isn't wiped out.
-            if (ReferenceEquals(_activeAdminSession, session))
+            // Clear the admin run's session holder, so its stat pusher stops reading a disposed
+            // session.
+            if (adminSession is not null)
             {
-                _activeAdminSession = null;
+                adminSession.Value = null;
             }
         }
 
