@@ -56,6 +56,8 @@ public static class CdpProxy
         {
             LogService.Warn($"[cdp-proxy] upstream connect failed: {ex.Message}");
             try { await client.CloseAsync(WebSocketCloseStatus.InternalServerError, "chrome unreachable", ct); } catch { }
+            upstream.Dispose();
+            client.Dispose();
             return;
         }
 
@@ -72,10 +74,13 @@ public static class CdpProxy
         finally
         {
             // Closing uses CancellationToken.None so shutdown still runs after ct has been
-            // cancelled; only sockets still Open are closed, since a peer may have closed already.
+            // cancelled; only sockets still Open are closed, since a peer may have closed already,
+            // except that a client whose own close is not yet answered gets its reply here, before
+            // the dispose below, so a close the other pump is still forwarding is not cut off.
             try { if (upstream.State == WebSocketState.Open) await upstream.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None); } catch { }
-            try { if (client.State == WebSocketState.Open) await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None); } catch { }
+            try { if (client.State is WebSocketState.Open or WebSocketState.CloseReceived) await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None); } catch { }
             upstream.Dispose();
+            client.Dispose();
             LogService.Info($"[cdp-proxy] bridge closed (session={sessionId})");
         }
     }
