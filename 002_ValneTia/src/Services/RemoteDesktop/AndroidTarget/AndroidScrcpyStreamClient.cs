@@ -84,11 +84,12 @@ namespace ValneTia.Services.RemoteDesktop.AndroidTarget
                 if (!response.IsSuccessStatusCode)
                 {
                     // The body of a failed response is read as text for the log; the response is
-                    // not kept after returning false.
+                    // disposed before returning false.
                     var error = await response.Content.ReadAsStringAsync();
                     LogService.Error($"[scrcpy-client] HTTP {(int)response.StatusCode}: {error}");
                     _session?.Error($"HTTP {(int)response.StatusCode}: {error}");
                     StreamEnded?.Invoke($"HTTP {(int)response.StatusCode}");
+                    response.Dispose();
                     return false;
                 }
 
@@ -117,11 +118,12 @@ namespace ValneTia.Services.RemoteDesktop.AndroidTarget
                     _session?.Error($"decoder: {err}");
                     StreamEnded?.Invoke(err);
                 };
-                // When the decoder fails to start, the HTTP response is left open and no read loop
+                // When the decoder fails to start, the HTTP response is disposed and no read loop
                 // is started.
                 if (!_decoder.Start())
                 {
                     StreamEnded?.Invoke("Failed to start ffmpeg decoder");
+                    response.Dispose();
                     return false;
                 }
 
@@ -226,6 +228,8 @@ namespace ValneTia.Services.RemoteDesktop.AndroidTarget
                 // longer touches its captured counters when the decoder keeps raising frames.
                 if (_decoder != null)
                     _decoder.FrameDecoded -= onFrameDecoded;
+                // Disposing the response also disposes its body stream and releases the connection.
+                response.Dispose();
             }
 
             var elapsed = (DateTime.Now - startTime).TotalSeconds;

@@ -174,6 +174,7 @@ public class WinH264StreamClient : IVideoStreamClient
                 LastFailWasBusy = response.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable
                     && body.Contains("busy");
                 StreamEnded?.Invoke(ValneTia.Services.RemoteDesktop.Common.StreamHttpError.Describe((int)response.StatusCode, body));
+                response.Dispose();
                 return false;
             }
 
@@ -199,6 +200,7 @@ public class WinH264StreamClient : IVideoStreamClient
             if (!_decoder.Start())
             {
                 StreamEnded?.Invoke("Failed to start ffmpeg decoder");
+                response.Dispose();
                 return false;
             }
 
@@ -335,6 +337,8 @@ public class WinH264StreamClient : IVideoStreamClient
         {
             // Detached so the decoder stops updating this finished loop's locals.
             if (_decoder != null && frameProgress != null) _decoder.FrameDecoded -= frameProgress;
+            // Disposing the response also disposes its stream and releases the connection.
+            response.Dispose();
         }
 
         // Fall through: always log the end + notify owner

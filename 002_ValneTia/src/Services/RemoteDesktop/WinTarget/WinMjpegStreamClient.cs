@@ -81,6 +81,7 @@ public class WinMjpegStreamClient : IVideoStreamClient
                 LogService.Error($"[win-mjpeg-client] {withHint} — body: {(body.Length > 300 ? body.Substring(0, 300) + "..." : body)}");
                 _session?.Error(withHint);
                 StreamEnded?.Invoke(withHint);
+                response.Dispose();
                 return false;
             }
 
@@ -200,6 +201,11 @@ public class WinMjpegStreamClient : IVideoStreamClient
             LogService.Warn($"[win-mjpeg-client] read error: {ex.GetType().Name}: {ex.Message}");
             StreamEnded?.Invoke(ex.Message);
             return;
+        }
+        finally
+        {
+            // Disposing the response also disposes its content stream and releases the connection.
+            response.Dispose();
         }
 
         LogService.Info($"[win-mjpeg-client] stream ended: {totalFrames} frames");

@@ -161,6 +161,7 @@ public class WinPseudoVncStreamClient : IVideoStreamClient
                     LogService.Error("[pvnc-client] HINT: server /remote/:id/pvnc route not deployed — pseudo-VNC needs direct-mesh or a server update");
                 _session?.Error($"HTTP {code}: {Truncate(body, 120)}");
                 StreamEnded?.Invoke(StreamHttpError.Describe(code, body));
+                response.Dispose();
                 return false;
             }
 
@@ -322,6 +323,8 @@ public class WinPseudoVncStreamClient : IVideoStreamClient
         }
         catch (IOException ex) { LogService.Warn($"[pvnc-client] IO: {ex.Message}"); }
         catch (Exception ex) { LogService.Error($"[pvnc-client] read error: {ex.GetType().Name}: {ex.Message}"); }
+        // Disposing the response also disposes its network stream and releases the connection.
+        finally { response.Dispose(); }
 
         // Host loop ended without us cancelling (host restart / session drop / the
         // server tore the stream down): fire StreamEnded so StreamSession drops to
