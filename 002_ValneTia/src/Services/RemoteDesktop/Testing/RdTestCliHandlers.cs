@@ -163,6 +163,7 @@ public static class RdTestCliHandlers
         try
         {
             _session?.Dispose();
+            _session = null;
             _session = await RdTestSession.StartAsync(
                 deviceId, kind.Value,
                 config.StreamServerUrl, config.AccessKey,
@@ -574,6 +575,7 @@ public static class RdTestCliHandlers
         try
         {
             _session?.Dispose();
+            _session = null;
             _session = await RdTestSession.StartAsync(deviceId, kind.Value,
                 cfg.StreamServerUrl, cfg.AccessKey,
                 directBaseUrl: directBaseUrl, externalCt: CancellationToken.None);
